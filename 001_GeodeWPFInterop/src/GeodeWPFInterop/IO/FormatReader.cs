@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GeodeWPFInterop.IO
+{
+    public class FormatReader
+    {
+    }
+}

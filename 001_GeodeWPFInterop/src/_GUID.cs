@@ -1,0 +1,13 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// 16-byte native layout; only the first int is declared and Size reserves the rest.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 16)]
+    [NativeCppClass]
+    [UnsafeValueType]
+    internal struct _GUID
+{
+    private int data1;
+}

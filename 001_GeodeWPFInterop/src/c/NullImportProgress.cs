@@ -1,0 +1,12 @@
+namespace c
+{
+    public class NullImportProgress : System.IProgress<System.Tuple<double, string>>
+    {
+        /// <summary>
+        /// Discards every update; pass this where a progress sink is required but unwanted.
+        /// </summary>
+        public virtual void Report(System.Tuple<double, string> v)
+        {
+        }
+    }
+}

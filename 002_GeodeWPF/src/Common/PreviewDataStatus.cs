@@ -1,0 +1,12 @@
+namespace GeodeWPF.Common
+{
+    /// <summary>
+    /// The stages of preparing preview data.
+    /// </summary>
+    public enum PreviewDataStatus
+    {
+		DOWNLOADING,
+		PROCESSING,
+		READY
+    }
+}

@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace GeodeWPF.Model
+{
+  /// <summary>Encapsulates a single text item that will appear in a map's attribution text. Normal text will display off-line, while optional NavigationUri text is navigable in a browser and not available off-line.</summary>
+  public class AttributionText : IEquatable<AttributionText>
+  {
+    /// <summary>
+    /// Splits "uri,text" at the last comma that has text after it.
+    /// </summary>
+    private static readonly Regex TextUrlMatcher = new Regex("(.+(?=,[^,])),(.*)");
+
+    public AttributionText(string text)
+      : this(text, (string) null, AttributionVisibility.Both)
+    {
+    }
+
+    public AttributionText(
+      string text,
+      string navigationUri,
+      AttributionVisibility visibility = AttributionVisibility.Both)
+    {
+      this.Text = text ?? throw new ArgumentNullException("text");
+      this.NavigationUri = navigationUri;
+      this.Visibility = visibility;
+    }
+
+    /// <summary>
+    /// Reads plain text with {uri,text} or {text} links embedded in it. A '{' with no closing '}'
+    /// is left as plain text.
+    /// </summary>
+    public static List<AttributionText> Parse(string source)
+    {
+      List<AttributionText> attributionTextList = new List<AttributionText>();
+      if (string.IsNullOrEmpty(source))
+        return attributionTextList;
+      int index1 = 0;
+      for (int startIndex = 0; startIndex < source.Length; ++startIndex)
+      {
+        if (source[startIndex] == '{')
+        {
+          int index2 = source.IndexOf('}', startIndex);
+          if (index2 > startIndex)
+          {
+            if (index1 < startIndex)
+            {
+              string text = source.Substring(index1, startIndex - index1);
+              // Leading space is trimmed only before the first item, and trailing space only after
+              // the last.
+              if (attributionTextList.Count == 0)
+                text = text.TrimStart();
+              if (text.Length > 0)
+                attributionTextList.Add(new AttributionText(text));
+            }
+            Match match = AttributionText.TextUrlMatcher.Match(source, startIndex + 1, index2 - startIndex - 1);
+            if (match.Groups.Count == 3)
+            {
+              string uri = match.Groups[1].Value.Trim();
+              string str = match.Groups[2].Value.Trim();
+              // When no URI comes before the comma, the text is used as the URI too.
+              if (uri.Length == 0)
+                uri = str;
+              if (str.Length > 0)
+                attributionTextList.Add(new AttributionText(uri, str));
+            }
+            else
+            {
+              string text = source.Substring(startIndex + 1, index2 - startIndex - 1).Trim();
+              if (text.Length > 0)
+                attributionTextList.Add(new AttributionText(text, text));
+            }
+            startIndex = index2;
+            index1 = index2 + 1;
+          }
+        }
+      }
+      if (index1 < source.Length)
+      {
+        string text = source.Substring(index1).TrimEnd();
+        if (text.Length > 0)
+          attributionTextList.Add(new AttributionText(text));
+      }
+      return attributionTextList;
+    }
+
+    public string Text { get; }
+
+    public string NavigationUri { get; }
+
+    public bool HasStillVisibility => this.Visibility != AttributionVisibility.LiveOnly;
+
+    public bool HasLiveVisibility => this.Visibility != AttributionVisibility.StillOnly;
+
+    /// <summary>StillOnly, LiveOnly or Both.  If StillOnly, only the still texture will include this AttributionText, and vice-versa, if LiveOnly.  Defaults to Both.</summary>
+    public AttributionVisibility Visibility { get; }
+
+    public override bool Equals(object obj) => obj is AttributionText other && this.Equals(other);
+
+    /// <summary>
+    /// Uses the same fields as Equals, so equal items give equal hashes.
+    /// </summary>
+    public override int GetHashCode() => (this.Text ?? "").GetHashCode() * 17 + (this.NavigationUri ?? "").GetHashCode() * 7 + this.Visibility.GetHashCode();
+
+    public bool Equals(AttributionText other)
+    {
+      if (object.ReferenceEquals((object) this, (object) other))
+        return true;
+      return other != null && other.Text == this.Text && other.NavigationUri == this.NavigationUri && other.Visibility == this.Visibility;
+    }
+  }
+}

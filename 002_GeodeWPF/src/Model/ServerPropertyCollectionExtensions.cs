@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using GeodeWPF.Utils;
+
+namespace GeodeWPF.Model
+{
+  public static class ServerPropertyCollectionExtensions
+  {
+    public static void AddProperty(this ICollection<ServerProperty> plist, string key, string value) => plist.Add(new ServerProperty(key, value));
+
+    /// <summary>
+    /// Blank or whitespace values are skipped.
+    /// </summary>
+    public static void AddOptionalProperty(this ICollection<ServerProperty> plist, string key, string value)
+    {
+      if (string.IsNullOrWhiteSpace(value))
+        return;
+      plist.Add(new ServerProperty(key, value));
+    }
+
+    /// <summary>
+    /// The parent node is added only if at least one value is not blank.
+    /// </summary>
+    public static void AddListProperty(this ICollection<ServerProperty> plist, string key, IEnumerable<string> values)
+    {
+      ServerProperty serverProperty = new ServerProperty(key, string.Empty);
+      foreach (string str in values)
+      {
+        if (!string.IsNullOrWhiteSpace(str))
+          serverProperty.Children.Add(new ServerProperty(str, string.Empty));
+      }
+      if (serverProperty.Children.Count <= 0)
+        return;
+      plist.Add(serverProperty);
+    }
+
+    public static void AddContactProperties(
+      this ICollection<ServerProperty> plist,
+      ContactInfo contact)
+    {
+      if (contact == null)
+        return;
+      ServerProperty serverProperty = new ServerProperty("Contact", string.Empty);
+      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Name", contact.PersonName);
+      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Position", contact.Position);
+      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Organization", contact.Organization);
+      // Address parts are joined with line breaks; if every part is empty the result is only line
+      // breaks, which is still treated as blank and skipped.
+      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Address", string.Join("\n", contact.AddressType, contact.Address, contact.City, contact.StateOrProvince, contact.PostalCode, contact.Country));
+      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Voice", contact.Voice);
+      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Email", contact.Email);
+      // A contact with no non-blank fields adds nothing.
+      if (serverProperty.Children.Count <= 0)
+        return;
+      plist.Add(serverProperty);
+    }
+
+    public static void AddLatLonBoundsProperty(
+      this ICollection<ServerProperty> plist,
+      string key,
+      LatLonBounds bounds)
+    {
+      // A null bounds object adds nothing.
+      if (bounds == (LatLonBounds) null)
+        return;
+      ServerProperty serverProperty = new ServerProperty(key, string.Empty);
+      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "South", bounds.South.ToString());
+      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "West", bounds.West.ToString());
+      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "North", bounds.North.ToString());
+      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "East", bounds.East.ToString());
+      plist.Add(serverProperty);
+    }
+  }
+}

@@ -1,0 +1,13 @@
+namespace GeodeWPF.Model
+{
+    /// <summary>
+    /// Why a map container cannot be used in the current export mode.
+    /// </summary>
+    public enum UnsupportedMapContainerReason
+	{
+		Unknown,
+		NotDemExportMode,
+		NotImgExportMode,
+		UnknownRemoteProtocol
+	}
+}

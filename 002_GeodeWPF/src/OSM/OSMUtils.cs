@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Cache;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using GeodeWPF.Common;
+using GeodeWPF.Model;
+using GeodeWPF.Utils;
+
+namespace GeodeWPF.OSM
+{
+  /// <summary>Utility functions and constants that deal with OpenStreetMap</summary>
+  internal static class OSMUtils
+  {
+    /// <summary>
+    /// Matches a server ID list such as {s[a-c]} or ${s[1,2]} and captures the text inside the
+    /// brackets.
+    /// </summary>
+    private static readonly Regex s_ServerIDPattern = new Regex("\\$?\\{s\\[([^]].*)\\]\\}");
+    private static readonly Regex s_SimpleVarPattern = new Regex("\\$?\\{\\s*(\\w+)\\s*\\}");
+
+    public static ICollection<string> GetServerIdsFromUri(string uri)
+    {
+      Match match = OSMUtils.s_ServerIDPattern.Match(uri);
+      // Without a server ID list, a single empty ID is returned so callers still loop once.
+      if (!match.Success)
+        return (ICollection<string>) new List<string>(1)
+        {
+          string.Empty
+        };
+      if (!match.Groups[1].Success)
+        throw new ApplicationException("Invalid server ID specification in URI. No ID values or ranges given.");
+      List<string> stringList = new List<string>();
+      foreach (string s in match.Groups[1].Value.Split(','))
+      {
+        string str = s.Trim();
+        // The search starts at index 1 so that a leading minus sign is not read as a range.
+        int num = str.IndexOf('-', 1);
+        if (num > 0)
+        {
+          string s1 = str.Substring(0, num).TrimEnd();
+          string s2 = str.Substring(num + 1).TrimStart();
+          int result1;
+          if (int.TryParse(s1, out result1))
+          {
+            int result2;
+            if (!int.TryParse(s2, out result2))
+              throw new ApplicationException("Invalid server ID specification in URI. Numeric range end is not numeric.");
+            // Reversed ranges are swapped, so 3-1 gives 1, 2, 3.
+            if (result2 < result1)
+            {
+              int num1 = result1;
+              result1 = result2;
+              result2 = num1;
+            }
+            for (int index = result1; index <= result2; ++index)
+              stringList.Add(index.ToString());
+          }
+          else
+          {
+            // A range that is not numeric must be one character to one character, such as a-c.
+            if (s1.Length != 1 || s2.Length != 1)
+              throw new ApplicationException("Invalid server ID specification in URI. Character range start or end is not a single character.");
+            char ch1 = s1[0];
+            char ch2 = s2[0];
+            if ((int) ch2 < (int) ch1)
+            {
+              char ch3 = ch1;
+              ch1 = ch2;
+              ch2 = ch3;
+            }
+            for (char ch4 = ch1; (int) ch4 <= (int) ch2; ++ch4)
+              stringList.Add(ch4.ToString());
+          }
+        }
+        else
+          stringList.Add(OSMUtils.UnhexifyString(str));
+      }
+      return (ICollection<string>) stringList;
+    }
+
+    private static string UnhexifyString(string id)
+    {
+      System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(id.Length);
+      int index = 0;
+      while (index < id.Length)
+      {
+        if (Uri.IsHexEncoding(id, index))
+          stringBuilder.Append(Uri.HexUnescape(id, ref index));
+        else
+          stringBuilder.Append(id[index++]);
+      }
+      return stringBuilder.ToString();
+    }
+
+    /// <summary>
+    /// Decodes everything except the server ID list, so percent signs inside the brackets stay as
+    /// they are.
+    /// </summary>
+    public static string UnhexifyUri(string uri)
+    {
+      string str = string.Empty;
+      Match match = OSMUtils.s_ServerIDPattern.Match(uri);
+      if (match.Success)
+      {
+        System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+        stringBuilder.Append(OSMUtils.UnhexifyString(uri.Substring(0, match.Index)));
+        stringBuilder.Append(match.Value);
+        stringBuilder.Append(OSMUtils.UnhexifyString(uri.Substring(match.Index + match.Length)));
+        str = stringBuilder.ToString();
+      }
+      else
+        str = OSMUtils.UnhexifyString(uri);
+      return str;
+    }
+
+    /// <summary>
+    /// Converts a point to fractional Web Mercator tile coordinates. Longitude is first wrapped
+    /// into -180..180.
+    /// </summary>
+    public static Point WorldToTilePos(double lon, double lat, int zoom)
+    {
+      Point point = new Point();
+      while (lon > 180.0)
+        lon -= 360.0;
+      while (lon < -180.0)
+        lon += 360.0;
+      point.X = (lon + 180.0) / 360.0 * (double) (1 << zoom);
+      point.Y = (1.0 - Math.Log(Math.Tan(LatLonUtils.ToRadians(lat)) + 1.0 / Math.Cos(LatLonUtils.ToRadians(lat))) / System.Math.PI) / 2.0 * (double) (1 << zoom);
+      return point;
+    }
+
+    public static BitmapSource GetTileImage(
+      RemoteServerInfo rsi,
+      string s,
+      int z,
+      int x,
+      int y,
+      IProgress<Tuple<double, long>> progress,
+      CancellationToken cancelToken,
+      RequestCachePolicy cachePolicy = null)
+    {
+      if (progress == null)
+        progress = (IProgress<Tuple<double, long>>) new NullProgress<Tuple<double, long>>();
+      Uri tileUri = OSMUtils.GetTileUri(rsi.URI, s, z, x, y);
+      cancelToken.ThrowIfCancellationRequested();
+      WebRequest request = GeodeUtils.CreateWebRequest(tileUri, rsi);
+      if (cachePolicy != null)
+        request.CachePolicy = cachePolicy;
+      // The download is capped at 10485760 bytes (10 MiB).
+      return GeodeUtils.DownloadImage(request, 10485760L, progress, cancelToken, null);
+    }
+
+    /// <summary>
+    /// Puts the server ID and the x, y, z or quadkey values into the template. If the template has
+    /// no tile variables, /z/x/y.png is appended.
+    /// </summary>
+    public static Uri GetTileUri(string server, string sid, int z, int x, int y)
+    {
+      string input = server.ToString();
+      string replacement = sid;
+      string str = OSMUtils.s_ServerIDPattern.Replace(input, replacement);
+      string input1 = OSMUtils.s_SimpleVarPattern.Replace(str, (MatchEvaluator) (m =>
+      {
+        if (m.Groups.Count != 2)
+          return m.Value;
+        switch (m.Groups[1].Value.ToLower())
+        {
+          case "col":
+          case "column":
+          case "c":
+          case "x":
+            return x.ToString();
+          case "row":
+          case "r":
+          case "y":
+            return y.ToString();
+          case "lev":
+          case "level":
+          case "z":
+            return z.ToString();
+          case "qk":
+          case "quad":
+          case "qkey":
+          case "quadkey":
+          case "q":
+            return OSMUtils.CalculateQuadKey(x, y, z);
+          default:
+            return m.Value;
+        }
+      }));
+      // A change in the string shows that at least one variable was replaced.
+      if (input1 != str)
+        return new Uri(input1);
+      System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(str);
+      stringBuilder.Append("/").Append(z.ToString());
+      stringBuilder.Append("/").Append(x.ToString());
+      stringBuilder.Append("/").Append(y.ToString()).Append(".png");
+      return new Uri(stringBuilder.ToString());
+    }
+
+    /// <summary>
+    /// Builds the quadkey from the highest bit down: the x bit adds 1 and the y bit adds 2. For
+    /// x=3, y=1, z=2 the result is "31".
+    /// </summary>
+    private static string CalculateQuadKey(int x, int y, int z)
+    {
+      System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+      for (int index = z; index > 0; --index)
+      {
+        char ch = '0';
+        int num = 1 << index - 1;
+        if ((x & num) != 0)
+          ++ch;
+        if ((y & num) != 0)
+        {
+          ++ch;
+          ++ch;
+        }
+        stringBuilder.Append(ch);
+      }
+      return stringBuilder.ToString();
+    }
+  }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GeodeWPF.Utils
+{
+  public static class IDictionaryExtensions
+  {
+    public static string ToSimpleString<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, string separator=";")
+    {
+      // Entries come in the dictionary's enumeration order, for example a=1;b=2.
+      return string.Join(separator, dictionary.Select(kv => kv.Key.ToString()+"="+kv.Value.ToString()));
+    }
+  }
+}
