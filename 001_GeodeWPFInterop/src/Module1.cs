@@ -870,7 +870,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static string GetHandleString(br* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         return (string)handle.Target;
     }
@@ -882,7 +882,7 @@ internal partial class Module1
     [System.Security.SecurityCritical]
     internal unsafe static void FreeStringHandle(br* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         handle.Free();
         *(long*)slot = 0L;
@@ -891,7 +891,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static ValueType GetHandleValue(bs* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         return (ValueType)handle.Target;
     }
@@ -903,7 +903,7 @@ internal partial class Module1
     [System.Security.SecurityCritical]
     internal unsafe static void FreeValueHandle(bs* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         handle.Free();
         *(long*)slot = 0L;
@@ -912,7 +912,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static IProgress<Tuple<double, string>> GetProgressReporter(bt* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         return (IProgress<Tuple<double, string>>)handle.Target;
     }
@@ -924,7 +924,7 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void FreeProgressHandle(bt* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         handle.Free();
         *(long*)slot = 0L;
@@ -933,7 +933,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static GeodeWPFInterop.IO.IObjectImporter GetObjectImporter(bu* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         return (GeodeWPFInterop.IO.IObjectImporter)handle.Target;
     }
@@ -945,7 +945,7 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void FreeImporterHandle(bu* slot)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         handle.Free();
         *(long*)slot = 0L;
@@ -1051,22 +1051,22 @@ internal partial class Module1
 
     internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
     {
-        throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
     {
-        throw new b.ModuleLoadException(errorMessage);
+        throw new ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
     {
-        throw new b.ModuleLoadException(errorMessage, innerException);
+        throw new ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterUnloadHandler(EventHandler handler)
     {
-        b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     /// <summary>
@@ -1308,7 +1308,7 @@ internal partial class Module1
     [System.Security.SecurityCritical]
     internal unsafe static br* SetHandleString(br* slot, string message)
     {
-        nint t = new nint(*(long*)slot);
+        nint t = new IntPtr(*(long*)slot);
         GCHandle handle = (GCHandle)t;
         handle.Target = message;
         return slot;
@@ -1334,7 +1334,7 @@ internal partial class Module1
         // Returns null when no lock handle has been stored.
         if (lockHandle != null)
         {
-            nint pointer = new nint(lockHandle);
+            nint pointer = new IntPtr(lockHandle);
             return (ValueType)GCHandle.FromIntPtr(pointer);
         }
         return null;

@@ -1,5 +1,9 @@
 namespace c
 {
+    /// <summary>
+    /// Discards every progress report, so an import can run without a listener; Report stays
+    /// virtual so a subclass can observe progress.
+    /// </summary>
     public class NullImportProgress : System.IProgress<System.Tuple<double, string>>
     {
         /// <summary>

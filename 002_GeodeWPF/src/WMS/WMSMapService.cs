@@ -112,7 +112,7 @@ namespace GeodeWPF.WMS
 
             // Lat/lon bounds are projected into the layer CRS, and every tile's bounds are then
             // cut from this single projected rectangle.
-            CoordConverter geoToCRS = CoordConverter.Create("EPSG:4326", wmsLayer.CRS, reverse: true);
+            CoordConverter geoToCRS = CoordConverter.Create("EPSG:4326", wmsLayer.CRS, strict: true);
             Rect geoArea = new Rect(new System.Windows.Point(downloadArea.West, downloadArea.South),
                                     new System.Windows.Point(downloadArea.East, downloadArea.North));
             Rect fullCRSBoundsRect = geoToCRS.Transform(geoArea);

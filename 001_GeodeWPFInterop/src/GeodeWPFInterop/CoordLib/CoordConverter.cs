@@ -17,7 +17,7 @@ namespace GeodeWPFInterop.CoordLib
         /// converter is built before the coordinate systems are ready. initTask is null until
         /// InitializeGCSAsync has run, and Wait would then throw.
         /// </summary>
-        public static CoordConverter Create(string srcCRS, string dstCRS, [MarshalAs(UnmanagedType.U1)] bool strict)
+        public static CoordConverter Create(string srcCRS, string dstCRS, [MarshalAs(UnmanagedType.U1)] bool strict = false)
         {
             initTask.Wait();
             return new CoordConverter(srcCRS, dstCRS, strict);

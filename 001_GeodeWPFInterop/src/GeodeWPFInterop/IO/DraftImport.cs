@@ -12,6 +12,11 @@ namespace GeodeWPFInterop.IO
 
     public class ImportPoint : ImportObj
     {
+        public ImportPoint(double x, double y)
+        {
+            m_point = new System.Windows.Point(x, y);
+        }
+
         /// <summary>
         /// The call picks the Visit overload for ImportPoint at compile time.
         /// </summary>
@@ -26,6 +31,11 @@ namespace GeodeWPFInterop.IO
 
     public class ImportPolyline : ImportObj
     {
+        public ImportPolyline(IList<System.Windows.Point> points)
+        {
+            m_points = points;
+        }
+
         public override void Accept(IImportObjVisitor visitor)
         {
             visitor.Visit(this);
@@ -40,6 +50,11 @@ namespace GeodeWPFInterop.IO
 
     public class ImportPolygon : ImportObj
     {
+        public ImportPolygon(IList<System.Windows.Point> points)
+        {
+            m_points = points;
+        }
+
         public override void Accept(IImportObjVisitor visitor)
         {
             visitor.Visit(this);
