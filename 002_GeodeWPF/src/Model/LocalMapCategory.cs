@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using GeodeWPFCommon;
 
@@ -7,6 +8,7 @@ namespace GeodeWPF.Model
 	/// Plain grouping node: holds any child type, can be edited freely, and persists nothing beyond
 	/// the base parameters.
 	/// </summary>
+	[Serializable]
 	public class LocalMapCategory : MapContainer
 	{
 		#region Constructors

@@ -11,13 +11,13 @@ namespace GeodeWPF.Model
 	[Serializable]
 	public class MapCRSBounds
 	{
-		public MapCRSBounds(string crs, double minx, double maxx, double miny, double maxy)
+		public MapCRSBounds(string crs, double left, double right, double bottom, double top)
 		{
 			CRS = crs;
-			MinX = minx;
-			MaxX = maxx;
-			MinY = miny;
-			MaxY = maxy;
+			MinX = left;
+			MaxX = right;
+			MinY = bottom;
+			MaxY = top;
 		}
 
 		/// <summary>

@@ -9,7 +9,7 @@ namespace GeodeWPF.OGC
         // Parses the version attribute of the mmr_version element into the MMRVersion.
         // Reader must be positioned at the mmr_version element,
         // Returns reader's position at mmr_version element start
-        public static MMRVersion GetMMRVersion(XmlReader xreader)
+        public static MMRVersion GetMMRVersion(this XmlReader xreader)
         {
             if (xreader.NodeType != XmlNodeType.Element || !xreader.MoveToAttribute("version"))
             {

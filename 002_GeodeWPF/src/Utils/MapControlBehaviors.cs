@@ -409,12 +409,12 @@ namespace GeodeWPF.Utils
                 typeof(MapControlBehaviors),
                 new UIPropertyMetadata(Rect.Empty, OnDownloadExtentsZoomChanged));
 
-        public static LatLonBounds GetDownloadExtentsZoom(MapBase map)
+        public static Rect GetDownloadExtentsZoom(MapBase map)
         {
-            return (LatLonBounds)map.GetValue(DownloadExtentsZoomProperty);
+            return (Rect)map.GetValue(DownloadExtentsZoomProperty);
         }
 
-        public static void SetDownloadExtentsZoom(MapBase map, LatLonBounds value)
+        public static void SetDownloadExtentsZoom(MapBase map, Rect value)
         {
             map.SetValue(DownloadExtentsZoomProperty, value);
         }

@@ -20,7 +20,7 @@ namespace GeodeWPF.WebUtils
         /// A non-multipart document comes back as a one-element list holding the same instance, so
         /// the caller must not dispose both the input and the result separately.
         /// </summary>
-        public static IList<WebDoc> GetMultipartResponseDocs(WebDoc webData)
+        public static IList<WebDoc> GetMultipartResponseDocs(this WebDoc webData)
         {
             if (!webData.ContentType.StartsWith("multipart/"))
                 return new List<WebDoc> {webData};

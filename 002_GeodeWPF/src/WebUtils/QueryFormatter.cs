@@ -10,7 +10,7 @@ namespace GeodeWPF.WebUtils
         /// Blank or whitespace keys are skipped; a key with several values yields one pair per
         /// value, and null values become empty strings.
         /// </summary>
-        public static string ToQueryString(NameValueCollection nvc)
+        public static string ToQueryString(this NameValueCollection nvc)
         {
             var valuePairs = nvc.AllKeys
                 .Where(key => !String.IsNullOrWhiteSpace(key))

@@ -48,7 +48,7 @@ namespace GeodeWPF.WCS.XML {
 
     internal static class CommonUtils {
 
-        public static string StringsToLines<T>(IEnumerable<T> strings) {
+        public static string StringsToLines<T>(this IEnumerable<T> strings) {
             return strings == null ? null : string.Join("\n", strings);
         }
 
