@@ -1,4 +1,3 @@
-using GeodeWPF.Common.MapServices;
 using GeodeWPF.Licensing;
 using GeodeWPF.Model;
 using GeodeWPF.Utils;

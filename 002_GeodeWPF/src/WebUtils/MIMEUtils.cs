@@ -63,7 +63,7 @@ namespace GeodeWPF.WebUtils
             return childDocs;
         }
 
-        // Advances the stream past the next part boundary, or to the end of the stream if the boundary string is not found
+        // Advances the stream to the start of the next part boundary, or to the end of the stream if the boundary string is not found
         static void ScanToBoundary(Stream srcStream, string boundary)
         {
             /*  NOTE: boundary delimiter in document body has "--" prepended to it.
@@ -72,7 +72,7 @@ namespace GeodeWPF.WebUtils
             byte[] target = Encoding.ASCII.GetBytes("--" + boundary);
             // If the boundary is never found, the stream is left at its end, which callers test as
             // the "not found" signal.
-            Search.ScanForMatch(srcStream, target);
+            srcStream.ScanForPattern(target);
         }
 
         // Skips a newline/linefeed character pair in the given stream

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace GeodeWPF.WebUtils
 {
-    class QueryFormatter
+    static class QueryFormatter
     {
         /// <summary>
         /// Blank or whitespace keys are skipped; a key with several values yields one pair per
