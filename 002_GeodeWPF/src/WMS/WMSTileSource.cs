@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using System.Windows.Media.Imaging;
 using System.Windows;
 using GeodeWPF.Common;
 using GeodeWPF.Model;
@@ -63,6 +65,15 @@ namespace GeodeWPF.WMS
 			// A tile is in bounds when its CRS rectangle overlaps the layer coverage projected
 			// into the layer CRS. Edge tiles that only partly overlap still count.
 			return layerCRSBounds.ToRect().IntersectsWith(tileRect);
+		}
+
+		/// <summary>
+		/// Downloads the tile's GetMap image; it is not kept in a cache.
+		/// </summary>
+		public BitmapSource GetBitmap(int x, int y, int zoomLevel, out DateTime cacheExp)
+		{
+			cacheExp = DateTime.Now;
+			return GeodeUtils.DownloadImage(GetUri(x, y, zoomLevel).CreateWebRequest(server.RemoteServerInfo), 0, null, CancellationToken.None, null);
 		}
 
 		public Exception GetServerError(Stream serverResponse)

@@ -139,18 +139,10 @@ namespace GeodeWPF.WMS
                         GetServiceException(stream, "Server error while providing WMS capabilities document."));
                 }
 
-                try
-                {
-                    cancelToken.ThrowIfCancellationRequested();
-                    return ParseCapabilities(stream, xreader, useStrictAxisOrdering, cancelToken);
-                }
-                catch (NotSupportedException e)
-                {
-                    // An unrecognised version number is reported here as a null result rather than
-                    // an exception. Callers must be ready for null.
-                    if (e.Data.Contains("WMSVersion")) return null;
-                    throw;
-                }
+                // An unrecognised version number is thrown as a NotSupportedException tagged with
+                // Data["WMSVersion"], which GetServerCapabilities retries with another version.
+                cancelToken.ThrowIfCancellationRequested();
+                return ParseCapabilities(stream, xreader, useStrictAxisOrdering, cancelToken);
             }
         }
 
