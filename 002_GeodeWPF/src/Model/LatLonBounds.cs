@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Windows;
 
 namespace GeodeWPF.Model
 {
@@ -113,6 +114,14 @@ namespace GeodeWPF.Model
 				return new ValidationResult(false, "South latitude must be less than North latitude.");
 
 			return new ValidationResult(true, null);
+		}
+
+		/// <summary>
+		/// The bounds as a Rect of longitude (X) and latitude (Y).
+		/// </summary>
+		public Rect ToRect()
+		{
+			return new Rect(new Point(West, South), new Point(East, North));
 		}
 
 		public static bool operator ==(LatLonBounds a, LatLonBounds b)

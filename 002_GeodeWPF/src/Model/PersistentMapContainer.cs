@@ -192,5 +192,42 @@ namespace GeodeWPF.Model
 				c.AddParam(key, value);
 			}
 		}
+
+		// The readers below give null when the parameter is absent; they read what the
+		// invariant-culture ToString of each type wrote.
+
+		public static MMRVersion GetMMRVersion(this PersistentMapContainer pmc, string key)
+		{
+			string value = pmc.GetParameterValue<string>(key, null);
+			return value == null ? null : new MMRVersion(value);
+		}
+
+		public static LatLonBounds GetLatLonBounds(this PersistentMapContainer pmc, string key)
+		{
+			LatLonBounds.TryParse(CultureInfo.InvariantCulture, pmc.GetParameterValue<string>(key, null), out LatLonBounds bounds);
+			return bounds;
+		}
+
+		public static MapCRSBounds GetCRSBounds(this PersistentMapContainer pmc, string key)
+		{
+			MapCRSBounds.TryParse(CultureInfo.InvariantCulture, pmc.GetParameterValue<string>(key, null), out MapCRSBounds bounds);
+			return bounds;
+		}
+
+		/// <summary>The words of a value written as a space-separated list.</summary>
+		public static string[] GetWordArray(this PersistentMapContainer pmc, string key)
+		{
+			return pmc.GetParameterValue<string>(key, null)?.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+		}
+
+		public static double[] GetDoubleArray(this PersistentMapContainer pmc, string key)
+		{
+			return pmc.GetWordArray(key)?.Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+		}
+
+		public static int[] GetIntArray(this PersistentMapContainer pmc, string key)
+		{
+			return pmc.GetWordArray(key)?.Select(w => int.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+		}
 	}
 }
