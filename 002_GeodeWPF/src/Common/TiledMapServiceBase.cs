@@ -87,7 +87,7 @@ namespace GeodeWPF.Common
                         for (var i = 0; i < dlParallelism; ++i)
                         {
                             downloadTasks[i] = Task.Factory.StartNew(() =>
-                                    DownloadTiles(downloadQueue, patchQueue, anyCancel.Token, errorCancellationSource, tileProgressCoordinator),
+                                    DownloadTiles(downloadQueue, patchQueue, anyCancel.Token, errorCancellationSource, tileProgressCoordinator, map.DownloadTileGetter),
                                 anyCancel.Token);
                         }
                         downloadTasks[dlParallelism] =

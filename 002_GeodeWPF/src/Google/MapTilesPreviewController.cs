@@ -1,5 +1,6 @@
 using GeodeWPF.Common;
 using GeodeWPF.Licensing;
+using GeodeWPF.OSM;
 using GeodeWPF.Utils;
 using MapControl;
 using System;

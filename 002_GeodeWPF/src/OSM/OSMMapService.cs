@@ -146,6 +146,7 @@ namespace GeodeWPF.OSM
           osmDownloadTile.Zoom = zoom;
           osmDownloadTile.X = x >= num11 ? x - num11 : x;
           osmDownloadTile.Y = y;
+          osmDownloadTile.ServerY = (map.Map as OSMMapServer)?.YAxisIsBottomUp == true ? num11 - 1 - y : y;
           OSMMapService.OSMDownloadTile tile = osmDownloadTile;
           // Only the first column and row are cropped at the start; the last ones are cropped at
           // the end.
@@ -183,7 +184,7 @@ namespace GeodeWPF.OSM
           DateTime cacheExp;
           // A bitmap from the tile getter is used first, and the server is asked only when it
           // returns null.
-          tile.Bitmap = (tileGetter != null ? tileGetter.GetBitmap(tile.X, tile.Y, tile.Zoom, out cacheExp) : (System.Windows.Media.Imaging.BitmapSource) null) ?? OSMUtils.GetTileImage(tile.RSI, tile.ServerID, tile.Zoom, tile.X, tile.Y, (IProgress<Tuple<double, long>>) progress1, cancelToken, cachePolicy: ((RequestCachePolicy) null));
+          tile.Bitmap = (tileGetter != null ? tileGetter.GetBitmap(tile.X, tile.Y, tile.Zoom, out cacheExp) : (System.Windows.Media.Imaging.BitmapSource) null) ?? OSMUtils.GetTileImage(tile.RSI, tile.ServerID, tile.Zoom, tile.X, tile.ServerY, (IProgress<Tuple<double, long>>) progress1, cancelToken, cachePolicy: ((RequestCachePolicy) null));
           // The crop rectangles assume 256 px tiles, so any other size is rejected.
           if (tile.Bitmap.PixelWidth != 256 /*0x0100*/ || tile.Bitmap.PixelHeight != 256 /*0x0100*/)
             throw new ApplicationException("Invalid image returned by cache or server: Image size is incorrect.");
@@ -215,6 +216,9 @@ namespace GeodeWPF.OSM
       public int X { get; set; }
 
       public int Y { get; set; }
+
+      /// <summary>The row as the server counts it: Y, or Y from the bottom on a bottom-up server.</summary>
+      public int ServerY { get; set; }
 
       public override string ToString()
       {

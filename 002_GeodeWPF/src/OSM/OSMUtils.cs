@@ -205,7 +205,7 @@ namespace GeodeWPF.OSM
 
     /// <summary>
     /// Builds the quadkey from the highest bit down: the x bit adds 1 and the y bit adds 2. For
-    /// x=3, y=1, z=2 the result is "31".
+    /// x=3, y=1, z=2 the result is "13".
     /// </summary>
     private static string CalculateQuadKey(int x, int y, int z)
     {
