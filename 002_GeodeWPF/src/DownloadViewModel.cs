@@ -25,10 +25,10 @@ namespace GeodeWPF
         public DownloadViewModel(ExportMode exportMode, string title, MapInfo mapInfo, LatLonBounds downloadArea, PixelFormat pixformat, System.Drawing.Size? downloadSize, bool downloadLegend)
         {
             this.exportMode = exportMode;
-            this.map = mapInfo.Map;
+            this.map = mapInfo?.Map;
             this.downloadArea = downloadArea;
-            this.style = mapInfo.Style;
-            this.parameters = mapInfo.Parameters;
+            this.style = mapInfo?.Style;
+            this.parameters = mapInfo?.Parameters;
             this.downloadSize = downloadSize;
             this.title = title;
             this.exportImageFormat = pixformat;

@@ -143,7 +143,7 @@ namespace GeodeWPF
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void MinZoomUpDown_OnValueChanged(object sender, NumericValueChangedEventArgs e)
+        private void MinZoomUpDown_OnValueChanged(object sender, FloatingNumericValueChangedEventArgs e)
         {
             // ValueChanged can fire while InitializeComponent is still creating controls, before
             // MaxZoomUpDown exists.
@@ -158,7 +158,7 @@ namespace GeodeWPF
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void MaxZoomUpDown_OnValueChanged(object sender, NumericValueChangedEventArgs e)
+        private void MaxZoomUpDown_OnValueChanged(object sender, FloatingNumericValueChangedEventArgs e)
         {
             // ValueChanged can fire while InitializeComponent is still creating controls, before
             // MinZoomUpDown exists.

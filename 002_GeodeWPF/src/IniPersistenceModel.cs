@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 
 namespace GeodeWPF
 {
@@ -75,9 +76,10 @@ namespace GeodeWPF
             }
             else
             {
-                // Each root category is wrapped once so that "refN" keys anywhere in the tree can
-                // point back at it by its 1-based position in this list.
-                var refCategories = categories.Select(c => new RefCategory(c)).ToList();
+                // Each machine root category is wrapped once so that "refN" keys anywhere in the
+                // tree can point back at it by its 1-based position in the machine file, whatever
+                // user categories were merged in front of it.
+                var refCategories = categories.Where(c => c.IsPredefined).Select(c => new RefCategory(c)).ToList();
 
                 LoadUnorderedServers(categories, sysIniData, usrIniData, refCategories, null, true);
             }
@@ -85,6 +87,39 @@ namespace GeodeWPF
             return categories;
         }
         #endregion Methods - Public - Load
+
+        #region Methods - Public - Saved tree
+        private static readonly XmlSerializer TreeSerializer =
+            new XmlSerializer(typeof(List<PersistentMapContainer>), new XmlRootAttribute("MapContainers"));
+
+        /// <summary>
+        /// Saves the user's tree, with every change made to it, as XML. LoadSavedTree reads it back
+        /// and SyncPredefinedItems then merges the machine file into it.
+        /// </summary>
+        public static void SaveTree(string userTreePath, IList<PersistentMapContainer> containers)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(userTreePath)));
+            using (var writer = new StreamWriter(userTreePath, false, Encoding.UTF8))
+            {
+                TreeSerializer.Serialize(writer, new List<PersistentMapContainer>(containers));
+            }
+        }
+
+        /// <summary>
+        /// The tree SaveTree wrote; null when none was saved yet.
+        /// </summary>
+        public static IList<PersistentMapContainer> LoadSavedTree(string userTreePath)
+        {
+            if (!File.Exists(userTreePath))
+            {
+                return null;
+            }
+            using (var reader = new StreamReader(userTreePath, Encoding.UTF8))
+            {
+                return (List<PersistentMapContainer>)TreeSerializer.Deserialize(reader);
+            }
+        }
+        #endregion Methods - Public - Saved tree
 
         #region Methods - Public - Sync
         /// <summary>

@@ -55,7 +55,7 @@ namespace GeodeWPF
     public static MapContainer CreateMapContainer(PersistentMapContainer pmc)
     {
       // The protocol is compared as text against the enum name, so the match is case-sensitive.
-      if (pmc.ContainerType == MapContainerType.MAP_CATEGORY && pmc.Protocol == RemoteProtocol.LOCAL.ToString())
+      if (pmc.ContainerType == MapContainerType.CATEGORY && pmc.Protocol == RemoteProtocol.LOCAL.ToString())
       {
         MapContainer cat = new LocalMapCategory(pmc);
         foreach (PersistentMapContainer child in pmc.Children)
@@ -86,6 +86,26 @@ namespace GeodeWPF
       }
 
       throw new ApplicationException("Unable to create map container " + pmc.Title + " from saved data.");
+    }
+
+    /// <summary>
+    /// The saved form of a live container and its children, the inverse of CreateMapContainer.
+    /// isExpanded tells whether the tree shows a container open; null saves every one closed.
+    /// </summary>
+    public static PersistentMapContainer CreatePersistentContainer(MapContainer container, Func<MapContainer, bool> isExpanded = null)
+    {
+      var pmc = new PersistentMapContainer
+      {
+        Title = container.Title,
+        ContainerType = container.ContainerType,
+        Protocol = container.ProtocolName,
+        IsFavorite = container.IsFavorite,
+        IsPredefined = container.IsPredefined,
+        IsExpanded = isExpanded?.Invoke(container) ?? false,
+      };
+      pmc.Parameters.AddRange(container.GetPersistentParameterCollection());
+      pmc.Children.AddRange(container.Children.Select(c => CreatePersistentContainer(c, isExpanded)));
+      return pmc;
     }
 
     public static BitmapSource DownloadFixedImage(MapInfo map, CancellationToken cancelToken, IProgress<Tuple<double, string>> progress)
@@ -212,14 +232,13 @@ namespace GeodeWPF
         availableSupportedTypes.Add(serverContainer.DataType);
       }
 
-      // DOQ and DRG imply IMG, and DEM implies DEM. Any other data type adds nothing, so such a
+      // IMAGE implies IMG, and DEM implies DEM. Any other data type adds nothing, so such a
       // server passes only through its "modes" setting.
       foreach (var t in availableSupportedTypes)
       {
         switch (t)
         {
-          case MapDataType.DOQ:
-          case MapDataType.DRG:
+          case MapDataType.IMAGE:
             supportedExportModes.Add(ExportMode.IMG);
             break;
           case MapDataType.DEM:
@@ -240,8 +259,8 @@ namespace GeodeWPF
         // The reason names DEM only when the chosen mode is DEM. Every other mismatching mode
         // reports the IMG reason.
         reason = exportMode == ExportMode.DEM
-          ? UnsupportedMapContainerReason.LocalExportSettingMismatchSuppliedDEM
-          : UnsupportedMapContainerReason.LocalExportSettingMismatchSuppliedIMG;
+          ? UnsupportedMapContainerReason.NotDemExportMode
+          : UnsupportedMapContainerReason.NotImgExportMode;
       }
 
       return pass;

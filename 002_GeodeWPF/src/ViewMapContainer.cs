@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -443,7 +444,7 @@ namespace GeodeWPF
       this.Container = c;
       this.filterProvider = fp;
 
-      c.Children.CollectionChanged += this.Children_CollectionChanged;
+      ((INotifyCollectionChanged)c.Children).CollectionChanged += this.Children_CollectionChanged;
       c.Children.Clearing += this.Children_Clearing;
       c.Children.DispatchedEventPriority = DispatcherPriority.Background;
 
@@ -639,7 +640,7 @@ namespace GeodeWPF
       viewMapContainer.ViewChildren.CollectionChanged += ViewLayers_CollectionChanged;
 
       Restrictions.Access access = Restrictions.GetMapContainerAccess(child);
-      if (access != Restrictions.Access.NotApplicable)
+      if (access != Restrictions.Access.NotCovered)
       {
         viewMapContainer.commState = access == Restrictions.Access.Denied ? RemoteCommState.LOCKED : RemoteCommState.LOCAL;
         Restrictions.LicensingInfoChanged += viewMapContainer.Restrictions_LicensingInfoChanged;

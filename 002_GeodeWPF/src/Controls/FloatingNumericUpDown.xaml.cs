@@ -62,7 +62,7 @@ namespace GeodeWPF.Controls
         new PropertyMetadata(ValueChangedCallback)
       );
 
-    public event EventHandler<NumericValueChangedEventArgs> ValueChanged
+    public event EventHandler<FloatingNumericValueChangedEventArgs> ValueChanged
     {
       add { AddHandler(ValueChangedEvent, value); }
       remove { RemoveHandler(ValueChangedEvent, value); }
@@ -70,7 +70,7 @@ namespace GeodeWPF.Controls
 
     public static readonly RoutedEvent ValueChangedEvent = EventManager.RegisterRoutedEvent("ValueChanged"
       , RoutingStrategy.Direct
-      , typeof(EventHandler<NumericValueChangedEventArgs>), typeof(FloatingNumericUpDown)
+      , typeof(EventHandler<FloatingNumericValueChangedEventArgs>), typeof(FloatingNumericUpDown)
     );
 
     public double Value
