@@ -119,6 +119,28 @@ namespace GeodeWPF
                 return (List<PersistentMapContainer>)TreeSerializer.Deserialize(reader);
             }
         }
+
+        /// <summary>
+        /// The saved form of a live container and its children, the inverse of
+        /// MapServiceProxy.CreateMapContainer. isExpanded tells whether the tree shows a container
+        /// open; null saves every one closed.
+        /// </summary>
+        public static PersistentMapContainer ToPersistent(MapContainer container, Func<MapContainer, bool> isExpanded = null)
+        {
+            var pmc = new PersistentMapContainer
+            {
+                Title = container.Title,
+                ContainerType = container.ContainerType,
+                Protocol = container.ProtocolName,
+                IsFavorite = container.IsFavorite,
+                IsPredefined = container.IsPredefined,
+                IsExpanded = isExpanded?.Invoke(container) ?? false,
+            };
+            pmc.Parameters.AddRange(container.GetPersistentParameterCollection());
+            pmc.Children.AddRange(container.Children.Select(c => ToPersistent(c, isExpanded)));
+            return pmc;
+        }
+
         #endregion Methods - Public - Saved tree
 
         #region Methods - Public - Sync

@@ -88,26 +88,6 @@ namespace GeodeWPF
       throw new ApplicationException("Unable to create map container " + pmc.Title + " from saved data.");
     }
 
-    /// <summary>
-    /// The saved form of a live container and its children, the inverse of CreateMapContainer.
-    /// isExpanded tells whether the tree shows a container open; null saves every one closed.
-    /// </summary>
-    public static PersistentMapContainer CreatePersistentContainer(MapContainer container, Func<MapContainer, bool> isExpanded = null)
-    {
-      var pmc = new PersistentMapContainer
-      {
-        Title = container.Title,
-        ContainerType = container.ContainerType,
-        Protocol = container.ProtocolName,
-        IsFavorite = container.IsFavorite,
-        IsPredefined = container.IsPredefined,
-        IsExpanded = isExpanded?.Invoke(container) ?? false,
-      };
-      pmc.Parameters.AddRange(container.GetPersistentParameterCollection());
-      pmc.Children.AddRange(container.Children.Select(c => CreatePersistentContainer(c, isExpanded)));
-      return pmc;
-    }
-
     public static BitmapSource DownloadFixedImage(MapInfo map, CancellationToken cancelToken, IProgress<Tuple<double, string>> progress)
     {
       return GetService(map.Map.Protocol).DownloadFixedImage(map, cancelToken, progress);

@@ -127,6 +127,28 @@ url=http://127.0.0.1/maptiles
         }
 
         [Fact]
+        public void LiveTreeIsSavedInTheFormItIsReadBackIn()
+        {
+            var root = new LocalMapCategory("Mine");
+            var sub = new LocalMapCategory("Sub") { IsFavorite = true };
+            root.AddChild(sub);
+            sub.AddChild(new LocalMapCategory("Leaf"));
+            PersistentMapContainer pmc = IniPersistenceModel.ToPersistent(root, c => c == sub);
+            string saved = Path.Combine(dir, "tree.xml");
+            IniPersistenceModel.SaveTree(saved, new[] { pmc });
+
+            PersistentMapContainer back = IniPersistenceModel.LoadSavedTree(saved).Single();
+            Assert.Equal("Mine", back.Title);
+            Assert.Equal("LOCAL", back.Protocol);
+            Assert.Equal(MapContainerType.CATEGORY, back.ContainerType);
+            Assert.False(back.IsExpanded);
+            Assert.True(back.Children.Single().IsFavorite);
+            Assert.True(back.Children.Single().IsExpanded);
+            Assert.Equal("Leaf", back.Children.Single().Children.Single().Title);
+            Assert.Contains("Sub", MainViewModel.GetInfoText(sub));
+        }
+
+        [Fact]
         public void MissingMachineFileIsRefused()
         {
             Assert.Throws<ApplicationException>(() => IniPersistenceModel.Load(Path.Combine(dir, "missing.ini"), userIni, out _));
