@@ -14,7 +14,7 @@ namespace MapControl
             UriFormat = uriFormat;
         }
 
-        public string UriFormat { get; set; } = "";
+        public string UriFormat { get; } = "";
 
         /// <summary>Null when the source has no template.</summary>
         public virtual Uri GetUri(int x, int y, int zoomLevel)

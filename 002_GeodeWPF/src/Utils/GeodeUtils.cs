@@ -97,7 +97,7 @@ namespace GeodeWPF.Utils
             double sy = imageSize.Height / image.Height;
             int x = (int)Math.Round((part.Left - image.Left) * sx);
             int y = (int)Math.Round((image.Bottom - part.Bottom) * sy);
-            return new Int32Rect(x, y, (int)Math.Round(part.Right * sx - image.Left * sx) - x, (int)Math.Round((image.Bottom - part.Top) * sy) - y);
+            return new Int32Rect(x, y, (int)Math.Round((part.Right - image.Left) * sx) - x, (int)Math.Round((image.Bottom - part.Top) * sy) - y);
         }
 
         public static string GetDefaultUserAgent()

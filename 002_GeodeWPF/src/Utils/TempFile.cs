@@ -8,6 +8,8 @@ namespace GeodeWPF.Utils
     /// </summary>
     public class TempFile : IDisposable
     {
+        private bool released;
+
         /// <summary>Creates a new empty temp file.</summary>
         public TempFile()
             : this(System.IO.Path.GetTempFileName())
@@ -23,20 +25,18 @@ namespace GeodeWPF.Utils
         /// <summary>The file's path, valid after Release too.</summary>
         public string Path { get; }
 
-        public bool IsReleased { get; private set; }
-
         /// <summary>Gives up the file: Dispose leaves it.</summary>
         public string Release()
         {
-            IsReleased = true;
+            released = true;
             return Path;
         }
 
         public void Dispose()
         {
-            if (!IsReleased)
+            if (!released)
             {
-                IsReleased = true;
+                released = true;
                 File.Delete(Path);
             }
         }
