@@ -59,9 +59,10 @@ namespace GeodeWPF.WCS
 				favoriteCoverages = new HashSet<string>(favorites);
 			}
 
-			// A stored address that is not a valid absolute URI makes the Uri constructor throw.
-			GetCoverageUrl = pmc.GetParameterValueAs(GET_COVERAGE_REQUEST_URI_KEY, x => new Uri(x));
-			DescribeCoverageUrl = pmc.GetParameterValueAs(DESCRIBE_COVERAGE_REQUEST_URI_KEY, x => new Uri(x));
+			// A stored address that is not a valid absolute URI makes the Uri constructor throw; an
+			// absent one (not yet read from the server) stays null.
+			GetCoverageUrl = pmc.GetParameterValueAs(GET_COVERAGE_REQUEST_URI_KEY, x => new Uri(x), null);
+			DescribeCoverageUrl = pmc.GetParameterValueAs(DESCRIBE_COVERAGE_REQUEST_URI_KEY, x => new Uri(x), null);
 
 			outputFormats.AddRange(
 				pmc.Parameters

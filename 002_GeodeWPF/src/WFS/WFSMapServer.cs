@@ -50,7 +50,7 @@ namespace GeodeWPF.WFS
             RemoteServerInfo = new RemoteServerInfo(pmc.GetParameterValue<string>("url"));
             this.wfsVersion = pmc.GetMMRVersion("WFSVersion");
             this.prefVersion = pmc.GetMMRVersion("pref_proto_ver");
-            GetCapsFeatureURI = pmc.GetParameterValueAs(GET_FEATURE_REQUEST_URI_KEY, s => new Uri(s));
+            GetCapsFeatureURI = pmc.GetParameterValueAs(GET_FEATURE_REQUEST_URI_KEY, s => new Uri(s), null);
 
             // Favourites are kept only when some were saved or the server itself is a favourite;
             // otherwise the empty set from the field initializer stays.
