@@ -463,7 +463,7 @@ namespace GeodeWPF
                 OnMessage("Download", "The area to download is outside the map.", MessageLevel.WARNING);
                 return;
             }
-            System.Drawing.Size? size = map.IsTileBased || map.DataType == MapDataType.IMAGE
+            System.Drawing.Size? size = map.IsTileBased || map.DataType == MapDataType.IMAGE || map.DataType == MapDataType.VECTOR
                 ? new System.Drawing.Size((int)DownloadWidth, (int)DownloadHeight)
                 : (System.Drawing.Size?)null;
             var args = new StartDownloadEventArgs(CreateMapInfo(map), area, size);
