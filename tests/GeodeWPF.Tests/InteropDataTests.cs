@@ -59,6 +59,26 @@ namespace GeodeWPF.Tests
         }
 
         [Fact]
+        public void RegionsAreClippedToTheImage()
+        {
+            using (var bitmap = SmallBitmap())
+            {
+                var before = new byte[3 * 2 * 4];
+                bitmap.FetchRegion(before, 12, 0, 0, 3, 2);
+                // a 2x2 region across the right and bottom edges, then regions wholly outside
+                var region = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+                bitmap.StoreRegion(region, 8, 2, 1, 2, 2);
+                bitmap.StoreRegion(region, 8, 3, 0, 2, 2);
+                bitmap.StoreRegion(region, 8, 0, 2, 2, 2);
+                var after = new byte[3 * 2 * 4];
+                bitmap.FetchRegion(after, 12, 0, 0, 3, 2);
+                // only pixel (2, 1) lies inside: it takes the region's first pixel
+                Array.Copy(region, 0, before, (1 * 3 + 2) * 4, 4);
+                Assert.Equal(before, after);
+            }
+        }
+
+        [Fact]
         public void PngExportHoldsThePixels()
         {
             string png = Path.Combine(dir, "a.png");
