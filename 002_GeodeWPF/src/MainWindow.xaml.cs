@@ -11,6 +11,7 @@ using GeodeWPF.Common;
 using GeodeWPF.Model;
 using GeodeWPF.Utils;
 using GeodeWPFInterop;
+using GeodeWPFInterop.CoordLib;
 using MapControl;
 
 namespace GeodeWPF
@@ -27,6 +28,8 @@ namespace GeodeWPF
         private readonly ExtentsProvider viewportExtents = new ExtentsProvider();
         private readonly ExtentsProvider selectionExtents = new ExtentsProvider();
         private IAttributionProvider viewportAttributionProvider;
+        /// <summary>From the map's coordinates, those of its preview controller's CRS, to longitude and latitude.</summary>
+        private CoordConverter mapToLonLat = CoordConverter.Identity;
         private Point? dragStart;
         private DragAdorner dragAdorner;
 
@@ -37,13 +40,13 @@ namespace GeodeWPF
             {
                 Location sw = Map.ViewportPointToLocation(new Point(0, Map.ActualHeight));
                 Location ne = Map.ViewportPointToLocation(new Point(Map.ActualWidth, 0));
-                viewportExtents.MapExtents = new MapExtents((int)Math.Round(Map.ZoomLevel), ToBounds(sw.Longitude, ne.Longitude, ne.Latitude, sw.Latitude));
+                Rect r = mapToLonLat.Transform(new Rect(new Point(sw.Longitude, sw.Latitude), new Point(ne.Longitude, ne.Latitude)));
+                viewportExtents.MapExtents = new MapExtents((int)Math.Round(Map.ZoomLevel), ToBounds(r.Left, r.Right, r.Bottom, r.Top));
                 if (ViewModel != null)
                 {
-                    ViewModel.RadiusCenter = new Point(Map.Center.Longitude, Map.Center.Latitude);
+                    ViewModel.RadiusCenter = mapToLonLat.Transform(new Point(Map.Center.Longitude, Map.Center.Latitude));
                 }
             };
-            MapControlBehaviors.SetMouseDragBehavior(Map, MapDragBehavior.PAN);
         }
 
         public MainViewModel ViewModel { get; private set; }
@@ -60,13 +63,29 @@ namespace GeodeWPF
                 e.MessageLevel == MessageLevel.ERROR ? MessageBoxImage.Error : e.MessageLevel == MessageLevel.WARNING ? MessageBoxImage.Warning : MessageBoxImage.Information);
             viewModel.Download += ViewModel_Download;
             viewModel.PropertyChanged += ViewModel_PropertyChanged;
+            // the extents drawn on the map, in its CRS, become the view model's in longitude and latitude
+            DependencyPropertyDescriptor.FromProperty(MapControlBehaviors.DefinedExtentsProperty, typeof(MapBase)).AddValueChanged(Map,
+                (s, e) => viewModel.DownloadExtents = mapToLonLat.Transform(MapControlBehaviors.GetDefinedExtents(Map)));
+            SetMouseDragBehavior();
+        }
+
+        private void SetMouseDragBehavior()
+        {
+            MapControlBehaviors.SetMouseDragBehavior(Map, ViewModel.DownloadAreaType == DownloadAreaType.EXTENTS ? MapDragBehavior.EXTENTS : MapDragBehavior.PAN);
         }
 
         private void ViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(MainViewModel.DownloadAreaType))
             {
-                MapControlBehaviors.SetMouseDragBehavior(Map, ViewModel.DownloadAreaType == DownloadAreaType.EXTENTS ? MapDragBehavior.EXTENTS : MapDragBehavior.PAN);
+                SetMouseDragBehavior();
+            }
+            else if (e.PropertyName == nameof(MainViewModel.PreviewController) && ViewModel.PreviewController != null)
+            {
+                // the map is drawn in the preview's CRS, on the tile grid of CRSMapTileSource
+                string crs = ViewModel.PreviewController.CRS;
+                mapToLonLat = CoordConverter.Create(crs, "EPSG:4326");
+                Map.MapTransform = new CoordConverterMapTransform(crs, "EPSG:4326", CRSMapTileSource.WebMercatorWorld);
             }
             else if (e.PropertyName == nameof(MainViewModel.DownloadExtents) && !ViewModel.DownloadExtents.IsEmpty)
             {

@@ -1,5 +1,6 @@
-// Stand-in for the map-control library's MapBase: a panel showing a Web Mercator viewport of
-// 256-pixel tiles, with a centre and a zoom level that the behaviours move.
+// Stand-in for the map-control library's MapBase: a panel showing a viewport of 256-pixel tiles,
+// with a centre and a zoom level that the behaviours move. Its projection is its MapTransform, or
+// Web Mercator over latitude and longitude when none is set.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -10,6 +11,8 @@ namespace MapControl
     {
         public const double TileSize = 256;
 
+        private MapTransform mapTransform;
+
         public Location Center { get; private set; } = new Location(0, 0);
 
         public double ZoomLevel { get; private set; } = 1;
@@ -19,10 +22,31 @@ namespace MapControl
         /// <summary>Raised when the centre or the zoom level changes.</summary>
         public event EventHandler ViewportChanged;
 
+        /// <summary>
+        /// The map's projection: its Points lie in a 360-unit square, x and y from -180 to 180
+        /// across the world, north up, laid over the tiles of every zoom level. The view keeps its
+        /// centre pixel when it changes.
+        /// </summary>
+        public MapTransform MapTransform
+        {
+            get { return mapTransform; }
+            set
+            {
+                Point center = LocationToWorld(Center);
+                mapTransform = value;
+                SetViewport(WorldToLocation(center), ZoomLevel);
+            }
+        }
+
         /// <summary>The location's position in world pixels at the current zoom level.</summary>
         public Point LocationToWorld(Location location)
         {
             double size = TileSize * Math.Pow(2, ZoomLevel);
+            if (mapTransform != null)
+            {
+                Point point = mapTransform.Transform(location);
+                return new Point((point.X + 180) / 360 * size, (180 - point.Y) / 360 * size);
+            }
             double lat = location.Latitude * Math.PI / 180;
             return new Point((location.Longitude + 180) / 360 * size,
                 (1 - Math.Log(Math.Tan(lat) + 1 / Math.Cos(lat)) / Math.PI) / 2 * size);
@@ -31,6 +55,10 @@ namespace MapControl
         public Location WorldToLocation(Point world)
         {
             double size = TileSize * Math.Pow(2, ZoomLevel);
+            if (mapTransform != null)
+            {
+                return mapTransform.Transform(new Point(world.X / size * 360 - 180, 180 - world.Y / size * 360));
+            }
             double n = Math.PI - 2 * Math.PI * world.Y / size;
             return new Location(180 / Math.PI * Math.Atan(Math.Sinh(n)), world.X / size * 360 - 180);
         }

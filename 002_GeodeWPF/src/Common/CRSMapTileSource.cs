@@ -12,6 +12,12 @@ namespace GeodeWPF.Common;
 /// </summary>
 public abstract class CRSMapTileSource : TileSource
 {
+    /// <summary>
+    /// The Web Mercator world in longitude and latitude; 85.0511287798066 is the Mercator latitude
+    /// limit, so this rectangle is the full square world of the 360-unit tile grid.
+    /// </summary>
+    public static readonly Rect WebMercatorWorld = new Rect(-180, -85.0511287798066, 360, 85.0511287798066 * 2);
+
     private readonly string CRS;
 
     protected readonly CoordConverter coordConverter;
@@ -21,9 +27,7 @@ public abstract class CRSMapTileSource : TileSource
     {
         CRS = crs;
         coordConverter = CoordConverter.Create("EPSG:4326", CRS, false);
-        // 85.0511287798066 is the Mercator latitude limit, so this rectangle is the full square
-        // world of the 360-unit tile grid.
-        var conv = coordConverter.Transform(new Rect(-180, -85.0511287798066, 360, 85.0511287798066 * 2));
+        var conv = coordConverter.Transform(WebMercatorWorld);
         double centerX = (conv.Left + conv.Right) / 2;
         double centerY = (conv.Top + conv.Bottom) / 2;
         double scale = 360 / conv.Width;
