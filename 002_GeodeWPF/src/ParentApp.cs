@@ -239,11 +239,11 @@ namespace GeodeWPF
             int i = 0;
             foreach (var legImg in legendBitmaps)
             {
-                var fpath = legImg.FilePath;
+                // The legend is handed on as the PNG the message declares. It outlives the bitmap
+                // and its temp file, because the parent reads it after this message is sent.
+                var fpath = System.IO.Path.ChangeExtension(legImg.FilePath, ".png");
+                legImg.ExportToPng(fpath);
                 var size = new Size(legImg.PixelWidth, legImg.PixelHeight);
-                // The temp file must outlive the bitmap, because the parent reads it after this
-                // message is sent.
-                legImg.KeepTempFile = true;
                 legImg.Dispose();
 
                 var legname = !string.IsNullOrEmpty(legendNameBase) ? legendNameBase + suffix : null;

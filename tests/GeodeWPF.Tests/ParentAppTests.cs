@@ -46,6 +46,28 @@ namespace GeodeWPF.Tests
         }
 
         [Fact]
+        public void LegendIsHandedOnAsThePngItsMessageDeclares()
+        {
+            using (var parent = new FakeParent(1, m => "OK"))
+            {
+                var legend = new InteropCachedBitmap(2, 1);
+                legend.StoreRegion(new byte[] { 10, 20, 30, 255, 0, 0, 0, 255 }, 8, 0, 0, 2, 1);
+                Connect(parent).ExportLegendImagesToApplication(new[] { legend }, "Legend - Roads");
+                parent.Wait();
+
+                Dictionary<string, string> message = parent.Messages.Single();
+                Assert.Equal("image/png", message["legend_filetype"]);
+                Assert.Equal("Legend - Roads", message["legendName"]);
+                using (var read = new System.Drawing.Bitmap(message["legendFile"]))
+                {
+                    Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, read.RawFormat.Guid);
+                    Assert.Equal(System.Drawing.Color.FromArgb(255, 30, 20, 10), read.GetPixel(0, 0));
+                }
+                File.Delete(message["legendFile"]);
+            }
+        }
+
+        [Fact]
         public void ReplyIsReturnedAndNoParentSendsNothing()
         {
             using (var parent = new FakeParent(1, m => "topic " + m["topic"]))
