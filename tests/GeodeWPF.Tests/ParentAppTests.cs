@@ -118,7 +118,7 @@ namespace GeodeWPF.Tests
                         var writer = new StreamWriter(server, new UnicodeEncoding(false, false));
                         writer.WriteLine("Success");
                         writer.WriteLine("{\"LicenseDetails\":{\"PkId\":\"ABC-123\",\"SupportCode\":\"S1-S2-S3\",\"LockingCodeForAppIdentifier\":\"77-x\",\"Aid\":\"A9\"},"
-                            + "\"ApplicationDetails\":{\"ApplicationName\":\"Surfer\",\"ApplicationVersion\":\"27\"},\"Enablements\":[{\"Id\":\"other\"}]}");
+                            + "\"ApplicationDetails\":{\"ApplicationName\":\"HostApp\",\"ApplicationVersion\":\"27\"},\"Enablements\":[{\"Id\":\"other\"}]}");
                         writer.Flush();
                         var end = new byte[4];
                         server.Read(end, 0, 4);
@@ -128,7 +128,7 @@ namespace GeodeWPF.Tests
                 licenceServer.Wait(TimeSpan.FromSeconds(10));
 
                 Assert.Equal(new[] { "WaitForInitialization", "GetLicenseJsonBundle" }, requests);
-                Assert.Equal("surfer", info.Product);
+                Assert.Equal("hostapp", info.Product);
                 Assert.Equal("abc-123", info.ProductKey);
                 Assert.Equal("s1-s2", info.SupportCode);
                 Assert.Equal("77", info.LockingCode);
@@ -149,7 +149,7 @@ namespace GeodeWPF.Tests
         [Fact]
         public void GatewayTokenIsTheSupportCodeOverTheEncryptedLicence()
         {
-            var info = new LicensingInfo { Product = "surfer", ProductKey = "abc-123", SupportCode = "s1-s2", LockingCode = "77", Version = "27", ActivationId = "a9" };
+            var info = new LicensingInfo { Product = "hostapp", ProductKey = "abc-123", SupportCode = "s1-s2", LockingCode = "77", Version = "27", ActivationId = "a9" };
             string token = GatewayAuth.CreateToken(info, 500000UL);
             Json outer = Json.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(token)));
             byte[] secret = Convert.FromBase64String(outer["s1-s2"].AsString());
@@ -158,7 +158,7 @@ namespace GeodeWPF.Tests
                 byte[] key = sha.ComputeHash(Encoding.UTF8.GetBytes("abc-123"));
                 byte[] iv = sha.ComputeHash(Encoding.UTF8.GetBytes("s1-s2500000")).Take(16).ToArray();
                 Json inner = Json.Parse(Encoding.UTF8.GetString(Encryption.AesDecrypt(secret, key, iv)));
-                Assert.Equal("{\"product\":\"surfer\",\"version\":27,\"pkshort\":\"abc\",\"lockingcode\":77,\"aid\":\"a9\"}", inner.ToCompactJsonString());
+                Assert.Equal("{\"product\":\"hostapp\",\"version\":27,\"pkshort\":\"abc\",\"lockingcode\":77,\"aid\":\"a9\"}", inner.ToCompactJsonString());
             }
         }
     }

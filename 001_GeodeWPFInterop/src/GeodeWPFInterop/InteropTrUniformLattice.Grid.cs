@@ -43,7 +43,7 @@ namespace GeodeWPFInterop
         public bool OriginAndSizeKnown { get; set; }
 
         /// <summary>
-        /// Writes an ASCII grid (Surfer's DSAA layout): "DSAA", the column and row counts, the x,
+        /// Writes a DSAA ASCII grid: "DSAA", the column and row counts, the x,
         /// y and value ranges, then the values a row at a time from the lowest y up, each row from
         /// the lowest x.
         /// </summary>
