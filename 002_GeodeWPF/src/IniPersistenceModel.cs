@@ -122,10 +122,9 @@ namespace GeodeWPF
 
         /// <summary>
         /// The saved form of a live container and its children, the inverse of
-        /// MapServiceProxy.CreateMapContainer. isExpanded tells whether the tree shows a container
-        /// open; null saves every one closed.
+        /// MapServiceProxy.CreateMapContainer.
         /// </summary>
-        public static PersistentMapContainer ToPersistent(MapContainer container, Func<MapContainer, bool> isExpanded = null)
+        public static PersistentMapContainer ToPersistent(MapContainer container)
         {
             var pmc = new PersistentMapContainer
             {
@@ -134,10 +133,9 @@ namespace GeodeWPF
                 Protocol = container.ProtocolName,
                 IsFavorite = container.IsFavorite,
                 IsPredefined = container.IsPredefined,
-                IsExpanded = isExpanded?.Invoke(container) ?? false,
             };
             pmc.Parameters.AddRange(container.GetPersistentParameterCollection());
-            pmc.Children.AddRange(container.Children.Select(c => ToPersistent(c, isExpanded)));
+            pmc.Children.AddRange(container.Children.Select(ToPersistent));
             return pmc;
         }
 

@@ -159,14 +159,12 @@ namespace GeodeWPF
             }
         }
 
-        /// <summary>Saves the user's tree, with the open state of each node.</summary>
+        /// <summary>Saves the user's tree.</summary>
         public void SaveTree()
         {
-            var open = new HashSet<MapContainer>(root.Children.Flatten(v => v.Children).Where(v => v.IsExpanded).Select(v => v.Container));
             try
             {
-                IniPersistenceModel.SaveTree(userTreePath,
-                    rootContainer.Children.Select(c => IniPersistenceModel.ToPersistent(c, open.Contains)).ToList());
+                IniPersistenceModel.SaveTree(userTreePath, rootContainer.Children.Select(c => IniPersistenceModel.ToPersistent(c)).ToList());
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {

@@ -107,12 +107,10 @@ url=http://127.0.0.1/maptiles
         public void SavedTreeIsReadBackAndSyncedWithTheMachineFile()
         {
             var tree = IniPersistenceModel.Load(machineIni, userIni, out _);
-            tree.Single(c => c.Title == "Imagery").Children[2].IsExpanded = true;
             string saved = Path.Combine(dir, "user", "SourceTree.xml");
             IniPersistenceModel.SaveTree(saved, tree);
             var back = IniPersistenceModel.LoadSavedTree(saved);
             Assert.Equal(tree.Select(c => c.Title), back.Select(c => c.Title));
-            Assert.True(back.Single(c => c.Title == "Imagery").Children[2].IsExpanded);
             Assert.Equal("Keys", back[1].Children.Single().Title);
             Assert.Null(IniPersistenceModel.LoadSavedTree(Path.Combine(dir, "none.xml")));
 
@@ -133,7 +131,7 @@ url=http://127.0.0.1/maptiles
             var sub = new LocalMapCategory("Sub") { IsFavorite = true };
             root.AddChild(sub);
             sub.AddChild(new LocalMapCategory("Leaf"));
-            PersistentMapContainer pmc = IniPersistenceModel.ToPersistent(root, c => c == sub);
+            PersistentMapContainer pmc = IniPersistenceModel.ToPersistent(root);
             string saved = Path.Combine(dir, "tree.xml");
             IniPersistenceModel.SaveTree(saved, new[] { pmc });
 
@@ -141,9 +139,7 @@ url=http://127.0.0.1/maptiles
             Assert.Equal("Mine", back.Title);
             Assert.Equal("LOCAL", back.Protocol);
             Assert.Equal(MapContainerType.CATEGORY, back.ContainerType);
-            Assert.False(back.IsExpanded);
             Assert.True(back.Children.Single().IsFavorite);
-            Assert.True(back.Children.Single().IsExpanded);
             Assert.Equal("Leaf", back.Children.Single().Children.Single().Title);
             Assert.Contains("Sub", MainViewModel.GetInfoText(sub));
         }
