@@ -164,7 +164,7 @@ namespace GeodeWPF
         {
             try
             {
-                IniPersistenceModel.SaveTree(userTreePath, rootContainer.Children.Select(c => IniPersistenceModel.ToPersistent(c)).ToList());
+                IniPersistenceModel.SaveTree(userTreePath, rootContainer.Children.Select(IniPersistenceModel.ToPersistent).ToList());
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
