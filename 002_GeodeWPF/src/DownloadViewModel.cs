@@ -450,12 +450,12 @@ namespace GeodeWPF
 
             if (ParentApp.Default.HasParent)
             {
-                Report(Tuple.Create(0.1, "Importing map..."));
+                Report(Tuple.Create(1.0, "Importing map..."));
                 ExportImage(image);
             }
             else
             {
-                Report(Tuple.Create(0.1, "Saving map..."));
+                Report(Tuple.Create(1.0, "Saving map..."));
                 downloadedImage = image;
             }
 

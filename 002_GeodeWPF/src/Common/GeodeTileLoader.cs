@@ -171,7 +171,7 @@ namespace GeodeWPF.Common
         private void GetTiles(List<Tile> fetchSourceTiles, List<Tile> cacheOnlyTiles, Dispatcher dispatcher, TileSource tileSource, string sourceName, int maxDownloads)
         {
             // Image tile sources and local file sources are not cached
-            if (Cache != null && !string.IsNullOrWhiteSpace(sourceName) && !(tileSource is ImageTileSource) && !tileSource.UriFormat.StartsWith("file:"))
+            if (Cache != null && !string.IsNullOrWhiteSpace(sourceName) && !(tileSource is ImageTileSource) && tileSource.UriFormat?.StartsWith("file:") != true)
             {
                 // Tiles below the best zoom level are only taken from the cache
                 foreach (var tile in cacheOnlyTiles)
@@ -326,6 +326,12 @@ namespace GeodeWPF.Common
             {
                 dispatcher.BeginInvoke((Action)OnFinishedLoadTiles);
             }
+            // Tiles queued after the loop ended but before the decrement above started no worker,
+            // since this one still counted as running, so this worker takes them.
+            if (!pendingTilesQueue.IsEmpty && Interlocked.Increment(ref taskCount) > 0)
+            {
+                LoadPendingTiles(dispatcher, tileSource, sourceName);
+            }
         }
 
         /// <summary>
@@ -346,7 +352,7 @@ namespace GeodeWPF.Common
         {
             var cacheKey = this.formatCacheKey(sourceName, xIndex, y, z);
 
-            var cacheObject = Cache?.Get(cacheKey);
+            var cacheObject = cacheKey == null ? null : Cache?.Get(cacheKey);
             var cacheBitmap = default(BitmapSource);
             // Kept when the image has no DateTaken. A DateTaken that fails to parse leaves
             // DateTime.MinValue instead.
@@ -621,7 +627,7 @@ namespace GeodeWPF.Common
                 // Cache-Control possible values: public, private, no-cache, no-store, max-age=<seconds> and others.
                 int index = cacheControl.IndexOf("max-age=");
                 int maxAge = (int)DefaultCacheExpiration.TotalSeconds;
-                if (index > 0)
+                if (index >= 0)
                 {
                     string sub = cacheControl.Substring(index + "max-age=".Length);
                     // For "public, max-age=3600, must-revalidate" the value is "3600", giving one
@@ -645,9 +651,11 @@ namespace GeodeWPF.Common
                 string expires = headers["Expires"];
                 DateTime maxExpiration = this.GetNowForCacheType().Add(DefaultCacheExpiration);
                 // Expires is used only without Cache-Control. A missing or unparsable value, or
-                // one later than the cap, becomes the cap from now.
+                // one later than the cap, becomes the cap from now. The date is read in the
+                // cache's own clock, local time for the memory cache.
                 if (expires == null
-                    || !DateTime.TryParse(expires, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out expiration)
+                    || !DateTime.TryParse(expires, CultureInfo.InvariantCulture, Cache is MemoryCache ? DateTimeStyles.AssumeUniversal : DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out expiration)
+
                     || expiration > maxExpiration)
                 {
                     expiration = maxExpiration;

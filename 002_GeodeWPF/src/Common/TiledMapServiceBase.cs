@@ -97,16 +97,16 @@ namespace GeodeWPF.Common
                                 anyCancel.Token);
                         try
                         {
-                            // Only the caller's token is passed here, so an internal error
-                            // cancellation does not end the wait early; the faulted tasks are
-                            // examined below.
-                            Task.WaitAll(downloadTasks, cancelToken);
+                            // Every task watches the linked token, so a cancellation ends them
+                            // all; waiting for each keeps them from touching the queue, the token
+                            // sources or the image after this method has left. The faulted tasks
+                            // are examined below.
+                            Task.WaitAll(downloadTasks);
                         }
                         catch (Exception ex)
                         {
                             // Cancellation and task failures both land here; failures are rethrown
-                            // below, while a caller cancellation falls through and returns the
-                            // partial image.
+                            // below, and a caller cancellation is rethrown after them.
                             GLog.LogInfo("Map download failed due to exception: {0}", ex);
                         }
                         if (downloadTasks.Any(t => t.IsFaulted))
@@ -114,6 +114,7 @@ namespace GeodeWPF.Common
                             var exceptions = downloadTasks.Where(w => w.IsFaulted).Select(w => w.Exception);
                             throw new AggregateException("Errors while downloading map image:", exceptions);
                         }
+                        cancelToken.ThrowIfCancellationRequested();
 
                     }
                 }

@@ -149,11 +149,11 @@ namespace GeodeWPF.OSM
           osmDownloadTile.ServerY = (map.Map as OSMMapServer)?.YAxisIsBottomUp == true ? num11 - 1 - y : y;
           OSMMapService.OSMDownloadTile tile = osmDownloadTile;
           // Only the first column and row are cropped at the start; the last ones are cropped at
-          // the end.
+          // the end, and a single column or row at both.
           int xOffset = x == num5 ? num1 : 0;
           int yOffset = y == num7 ? num2 : 0;
-          int width = x == num5 ? 256 - num1 : (x == num6 ? num3 : 256);
-          int height = y == num7 ? 256 - num2 : (y == num8 ? num4 : 256);
+          int width = (x == num6 ? num3 : 256) - xOffset;
+          int height = (y == num8 ? num4 : 256) - yOffset;
           tile.CropRect = new Int32Rect(xOffset, yOffset, width, height);
           // Tiles after the first are placed after the first tile's cropped width and height; the
           // first tile sits at 0.

@@ -38,6 +38,9 @@ namespace GeodeWPF.OSM
       foreach (string s in match.Groups[1].Value.Split(','))
       {
         string str = s.Trim();
+        // An empty entry, as after a trailing comma, names no server.
+        if (str.Length == 0)
+          continue;
         // The search starts at index 1 so that a leading minus sign is not read as a range.
         int num = str.IndexOf('-', 1);
         if (num > 0)

@@ -30,16 +30,17 @@ namespace GeodeWPF.WCS
         /// A 1-bit palette image with all bytes zero, so every pixel takes the one palette colour;
         /// each row is 256 / 8 = 32 bytes.
         /// </summary>
-        private static readonly BitmapSource EmptyMapTile = BitmapSource.Create(
+        private static readonly BitmapSource EmptyMapTile = (BitmapSource)BitmapSource.Create(
             256, 256, 96.0, 96.0, PixelFormats.Indexed1, new BitmapPalette(new List<Color>() { Colors.Transparent }), 
-            new byte[256 * 256 / 8], 256 / 8);
+            new byte[256 * 256 / 8], 256 / 8).GetAsFrozen();
         /// <summary>
         /// Same layout as the empty tile, with every pixel in the coverage colour; used when a tile
-        /// lies wholly inside the map.
+        /// lies wholly inside the map. Both are frozen, since the tile loader's threads and the UI
+        /// thread share them.
         /// </summary>
-        private static readonly BitmapSource FilledTile = BitmapSource.Create(
+        private static readonly BitmapSource FilledTile = (BitmapSource)BitmapSource.Create(
             256, 256, 96.0, 96.0, PixelFormats.Indexed1, new BitmapPalette(new List<Color>() { CoverageColor }), 
-            new byte[256 * 256 / 8], 256 / 8);
+            new byte[256 * 256 / 8], 256 / 8).GetAsFrozen();
 
         /// <summary>Create a new WCSTileSource, preparing tiles in the given CRS.</summary>
         public WCSTileSource(WCSMapLayer map, string viewCRS) : base(viewCRS)

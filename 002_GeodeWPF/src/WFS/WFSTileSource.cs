@@ -110,6 +110,8 @@ namespace GeodeWPF.WFS
         {
             // The encoding is detected before reading so the XML is decoded correctly.
             var encoding = GeodeWPF.Utils.XmlUtils.GetEncoding(serverResponse);
+            // Encoding detection reads from the stream, so it is rewound before parsing.
+            serverResponse.Position = 0;
             using (StreamReader sr = new StreamReader(serverResponse, encoding)) {
                 var xrSettings = new XmlReaderSettings {
                     DtdProcessing = DtdProcessing.Ignore, CloseInput = false
@@ -123,11 +125,11 @@ namespace GeodeWPF.WFS
         }
 
         /// <summary>
-        /// An empty (transparent) 256 x 256 map tile.
+        /// An empty (transparent) 256 x 256 map tile, frozen so that any thread may use it.
         /// </summary>
-        private static readonly BitmapSource EmptyMapTile = BitmapSource.Create(
+        private static readonly BitmapSource EmptyMapTile = (BitmapSource)BitmapSource.Create(
             256, 256, 96, 96, PixelFormats.Indexed1,
             new BitmapPalette(new List<Color>{Colors.Transparent}), new byte[8*1024], 32
-        );
+        ).GetAsFrozen();
     }
 }
