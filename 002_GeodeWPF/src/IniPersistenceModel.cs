@@ -77,11 +77,11 @@ namespace GeodeWPF
             else
             {
                 // Each machine root category is wrapped once so that "refN" keys anywhere in the
-                // tree can point back at it by its 1-based position in the machine file, whatever
-                // user categories were merged in front of it.
+                // tree, in either file, can point back at it by its 1-based position in the
+                // machine file, whatever user categories were merged in front of it.
                 var refCategories = categories.Where(c => c.IsPredefined).Select(c => new RefCategory(c)).ToList();
 
-                LoadUnorderedServers(categories, sysIniData, usrIniData, refCategories, null, true);
+                LoadUnorderedServers(categories, sysIniData, usrIniData, refCategories, refCategories, true);
             }
 
             return categories;
@@ -299,8 +299,10 @@ namespace GeodeWPF
             if (existingItem != null)
             {
                 UpdateParameters(existingItem, pmc.Parameters);
+                // Each new child goes after the one merged before it, keeping the file's order.
+                PersistentMapContainer prevChild = null;
                 foreach (var child in pmc.Children)
-                    MergePMC(child, existingItem.Children, null);
+                    prevChild = MergePMC(child, existingItem.Children, prevChild);
             }
             else // doesn't exist - add it to list
             {
@@ -686,9 +688,9 @@ namespace GeodeWPF
                 else
                 {
                     // Each other character becomes '%' plus two hex digits, so a space becomes
-                    // "%20" and '|' becomes "%7C". Convert.ToByte throws OverflowException for
-                    // characters above 255.
-                    sb.Append('%').Append(Convert.ToByte(c).ToString("X2"));
+                    // "%20" and '|' becomes "%7C"; a character above 255 gives four digits, so
+                    // an en dash becomes "%2013".
+                    sb.Append('%').Append(((int)c).ToString("X2"));
                 }
             }
 

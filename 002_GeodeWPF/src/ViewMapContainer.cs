@@ -186,7 +186,11 @@ namespace GeodeWPF
           }
           else
           {
-            // Clear the nodes and save memory
+            // Clear the nodes and save memory, detaching each child view first
+            foreach (var child in this.Container.Children)
+            {
+              this.RemoveChild(child);
+            }
             this.children.Clear();
             // Stops a pending load so it does not keep running after the node is collapsed.
             if (this.Container != null && this.Container.CanLoadChildren)
@@ -514,7 +518,8 @@ namespace GeodeWPF
       {
         return true;
       }
-      return this.filterProvider.Filter(o as ViewMapContainer);
+      // Without a filter provider every child is shown.
+      return this.filterProvider?.Filter(o as ViewMapContainer) != false;
     }
 
     private void Children_Clearing(object sender, EventArgs e)
@@ -611,6 +616,11 @@ namespace GeodeWPF
     /// </summary>
     private void AddDelayLoadChild()
     {
+      // One placeholder is enough; clearing the model reaches here from both of its events.
+      if (this.children.Any(vs => vs.IsDelayLoadPlaceholder))
+      {
+        return;
+      }
       ViewMapContainer delayLoad = new ViewMapContainer(this, this.viewMapService, new DelayLoadChild(), null);
       delayLoad.CommState = RemoteCommState.COMMUNICATING;
       this.children.Insert(0, delayLoad);
@@ -672,8 +682,9 @@ namespace GeodeWPF
     /// </summary>
     private void RemoveChild(MapContainer child)
     {
-      // Children are found by container reference, and an unknown child is ignored. Both handlers
-      // are detached because the licence event is static and would otherwise keep the view alive.
+      // Children are found by container reference, and an unknown child is ignored. Every handler
+      // is detached, because the static licence event, the model's collection and the filter
+      // would otherwise keep the view alive.
       var index = this.children.IndexOfFirst(vs => vs.Container == child);
       if (index < 0)
       {
@@ -683,6 +694,12 @@ namespace GeodeWPF
       var viewMapContainer = this.children[index];
       viewMapContainer.ViewChildren.CollectionChanged -= this.ViewLayers_CollectionChanged;
       Restrictions.LicensingInfoChanged -= viewMapContainer.Restrictions_LicensingInfoChanged;
+      ((INotifyCollectionChanged)child.Children).CollectionChanged -= viewMapContainer.Children_CollectionChanged;
+      child.Children.Clearing -= viewMapContainer.Children_Clearing;
+      if (this.filterProvider != null)
+      {
+        this.filterProvider.FilterChanged -= viewMapContainer.FilterChanged;
+      }
       this.children.RemoveAt(index);
     }
 

@@ -37,6 +37,10 @@ namespace GeodeWPF.Tests
             Assert.Same(clone.Children[0], clonedB1.Parent);
             Assert.True(clonedB1.IsFavorite);
 
+            // adding a child that is already there moves it last
+            root.AddChild(b);
+            Assert.Equal(new[] { "A", "B" }, root.Children.Select(c => c.Title));
+
             root.RemoveChild(a);
             Assert.Null(a.Parent);
             Assert.Single(root.Children);
@@ -105,9 +109,19 @@ namespace GeodeWPF.Tests
             Assert.Throws<ArgumentException>(() => new LatLonBounds(0, 10, 5, 5));
             Assert.Null(new LatLonBounds(0, 10, 10, 0).Intersection(new LatLonBounds(20, 30, 10, 0)));
             Assert.Equal(new LatLonBounds(5, 10, 10, 5), new LatLonBounds(0, 10, 10, 0).Intersection(new LatLonBounds(5, 15, 15, 5)));
+            // neighbouring tiles share an edge but no area
+            Assert.Null(new LatLonBounds(0, 10, 10, 0).Intersection(new LatLonBounds(10, 20, 10, 0)));
             Assert.True(LatLonBounds.TryParse(System.Globalization.CultureInfo.InvariantCulture, "W:1.5 E:2 S:-3 N:4", out LatLonBounds parsed));
             Assert.Equal(new LatLonBounds(1.5, 2, 4, -3), parsed);
             Assert.False(LatLonBounds.TryParse(System.Globalization.CultureInfo.InvariantCulture, "W:1 E:2 S:5 N:4", out _));
+        }
+
+        [Fact]
+        public void AttributionTextShowsTheLinkTextAndNavigatesToItsUri()
+        {
+            var items = AttributionText.Parse("© {http://127.0.0.1/osm,OSM} contributors, {Imagery}");
+            Assert.Equal(new[] { "© ", "OSM", " contributors, ", "Imagery" }, items.Select(i => i.Text));
+            Assert.Equal(new[] { null, "http://127.0.0.1/osm", null, "Imagery" }, items.Select(i => i.NavigationUri));
         }
 
         [Fact]

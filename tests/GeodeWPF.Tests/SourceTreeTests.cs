@@ -101,6 +101,13 @@ url=http://127.0.0.1/maptiles
             Assert.True(myTiles.IsFavorite);
             Assert.Equal("Roads", myTiles.GetParameterValue<string>("Favorite"));
             Assert.Equal("GoogleMapTiles", tree[1].Children.Single().Protocol);
+
+            // a user category may reference a machine category too, and its title may hold any
+            // character of a file saved as UTF-8
+            File.WriteAllText(userIni, "[Categories]\ncat1=Maps \u2013 mine\n[Maps%20%2013%20mine]\nref1=cat1\n", System.Text.Encoding.UTF8);
+            tree = IniPersistenceModel.Load(machineIni, userIni, out _);
+            Assert.Equal("Maps \u2013 mine", tree[0].Title);
+            Assert.Equal("Roads", tree[0].Children.Single().Children.Single().Title);
         }
 
         [Fact]

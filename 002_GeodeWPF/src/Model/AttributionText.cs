@@ -55,7 +55,7 @@ namespace GeodeWPF.Model
                 attributionTextList.Add(new AttributionText(text));
             }
             Match match = AttributionText.TextUrlMatcher.Match(source, startIndex + 1, index2 - startIndex - 1);
-            if (match.Groups.Count == 3)
+            if (match.Success)
             {
               string uri = match.Groups[1].Value.Trim();
               string str = match.Groups[2].Value.Trim();
@@ -63,7 +63,7 @@ namespace GeodeWPF.Model
               if (uri.Length == 0)
                 uri = str;
               if (str.Length > 0)
-                attributionTextList.Add(new AttributionText(uri, str));
+                attributionTextList.Add(new AttributionText(str, uri));
             }
             else
             {

@@ -43,16 +43,15 @@ namespace GeodeWPF.Model
 		}
 
 		/// <summary>
-		/// Returns null when the boxes do not overlap. If they only touch on an edge, the new box
-		/// fails validation and the constructor throws.
+		/// Returns null when the boxes do not overlap, or only touch on an edge.
 		/// </summary>
 		public LatLonBounds Intersection(LatLonBounds other)
 		{
 			//no intersection
-			if (West > other.East || East < other.West)
+			if (West >= other.East || East <= other.West)
 				return null;
 
-			if (South > other.North || North < other.South)
+			if (South >= other.North || North <= other.South)
 				return null;
 
 			double intersectWest = Math.Max(West, other.West);

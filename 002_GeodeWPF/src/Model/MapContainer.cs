@@ -149,7 +149,7 @@ namespace GeodeWPF.Model
 			
 			// Only the exact lowercase text "true" or "false" changes the setting; anything else
 			// keeps the field default of true.
-			string kAllScalesHack = pmc.Parameters.FirstOrDefault(p => p.Name == DOWNLOAD_ALL_SCALES_KEY)?.Value ?? "false";
+			string kAllScalesHack = pmc.Parameters.FirstOrDefault(p => p.Name == DOWNLOAD_ALL_SCALES_KEY)?.Value ?? "true";
 			if (kAllScalesHack == "true")
 			{
 				downloadAllScalesRecommendation = true;
@@ -536,6 +536,9 @@ namespace GeodeWPF.Model
 			{
 				// handling move change in collection instead
 				int oldIdx = children.IndexOf(child);
+				// AddChild's index is one past the end, which for a child already here is the
+				// last place.
+				index = Math.Min(index, children.Count - 1);
 				if (oldIdx != index)
 				{
 					MoveChild(oldIdx, index);

@@ -166,9 +166,9 @@ namespace GeodeWPF.Model
 				return false;
 			}
 
-			// NumberStyles.Number accepts sign, decimal point and thousands separators but not
-			// exponent notation.
-			return Double.TryParse(val.Substring(prefix.Length), NumberStyles.Number, fmt, out value);
+			// Sign, decimal point, thousands separators and the exponent notation ToString may
+			// write are accepted.
+			return Double.TryParse(val.Substring(prefix.Length), NumberStyles.Number | NumberStyles.AllowExponent, fmt, out value);
 		}
 	}
 

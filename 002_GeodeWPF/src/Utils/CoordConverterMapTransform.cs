@@ -69,7 +69,8 @@ namespace GeodeWPF.Utils
     }
 
     public override int GetHashCode() {
-      return mapCRS.GetHashCode()*37 + viewCRS.GetHashCode();
+      // Case is ignored here too, so transforms that are equal share a hash code.
+      return StringComparer.InvariantCultureIgnoreCase.GetHashCode(mapCRS)*37 + StringComparer.InvariantCultureIgnoreCase.GetHashCode(viewCRS);
     }
 
     public override string ToString()

@@ -222,7 +222,7 @@ namespace GeodeWPF.Utils
                         foreach (var item in items) Dictionary.Add(item);
                 }
                 else
-                    _Dictionary = new Dictionary<TKey, TValue>(items);
+                    _Dictionary = new Dictionary<TKey, TValue>(items, (_Dictionary as Dictionary<TKey, TValue>)?.Comparer);
 
                 OnCollectionChanged(NotifyCollectionChangedAction.Add, items.ToArray());
             }
