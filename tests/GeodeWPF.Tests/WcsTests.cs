@@ -131,6 +131,69 @@ namespace GeodeWPF.Tests
                 Assert.Equal("dem", query["COVERAGEID"]);
                 Assert.Equal("image/tiff", query["FORMAT"]);
                 Assert.Contains(query.GetValues("SUBSET"), s => s.Contains("500000"));
+                // the description's bounds run from the smaller northing to the larger
+                using (var reader = System.Xml.XmlReader.Create(new StringReader(Describe201)))
+                {
+                    reader.MoveToContent();
+                    WCSCoverage described = GeodeWPF.WCS.XML.Utils.Instance(new MMRVersion("2.0.1")).ReadCoverageDescriptions(reader, CancellationToken.None).Single();
+                    Assert.Equal(5600000, described.CRSBounds.Single().MinY);
+                }
+
+                // capabilities without service metadata, and a grid without axis labels, are read
+                // too
+                WCSMapServer plain = Expand(server, "plain", Caps201.Replace("/wcs2?", "/plain?").Replace("<wcs:ServiceMetadata><wcs:formatSupported>image/tiff</wcs:formatSupported></wcs:ServiceMetadata>", ""),
+                    Describe201.Replace("<gml:axisLabels>i j</gml:axisLabels>", ""));
+                Assert.Equal("dem", ((WCSMapLayer)plain.Children.Single()).Identifier);
+            }
+        }
+
+        private const string Caps11 = @"<?xml version='1.0'?>
+<Capabilities version='1.1.1' xmlns='http://www.opengis.net/wcs/1.1.1' xmlns:ows='http://www.opengis.net/ows/1.1' xmlns:xlink='http://www.w3.org/1999/xlink'>
+  <ows:ServiceIdentification><ows:Title>Grids</ows:Title></ows:ServiceIdentification>
+  <ows:OperationsMetadata>
+    <ows:Operation name='DescribeCoverage'><ows:DCP><ows:HTTP><ows:Get xlink:href='SERVER/wcs11?'/></ows:HTTP></ows:DCP></ows:Operation>
+    <ows:Operation name='GetCoverage'><ows:DCP><ows:HTTP><ows:Get xlink:href='SERVER/wcs11?'/></ows:HTTP></ows:DCP>
+      <ows:Parameter name='format'><ows:AllowedValues><ows:Value>image/tiff</ows:Value></ows:AllowedValues></ows:Parameter></ows:Operation>
+  </ows:OperationsMetadata>
+  <Contents>
+    <CoverageSummary><ows:WGS84BoundingBox><ows:LowerCorner>5 45</ows:LowerCorner><ows:UpperCorner>6 46</ows:UpperCorner></ows:WGS84BoundingBox><Identifier>dem</Identifier></CoverageSummary>
+    <CoverageSummary><ows:WGS84BoundingBox><ows:LowerCorner>5 45</ows:LowerCorner><ows:UpperCorner>6 46</ows:UpperCorner></ows:WGS84BoundingBox><Identifier>bare</Identifier></CoverageSummary>
+  </Contents>
+</Capabilities>";
+
+        private const string Describe11 = @"<?xml version='1.0'?>
+<CoverageDescriptions xmlns='http://www.opengis.net/wcs/1.1.1' xmlns:ows='http://www.opengis.net/ows/1.1'>
+  <CoverageDescription><Identifier>dem</Identifier>
+    <Domain><SpatialDomain>
+      <ows:BoundingBox crs='urn:ogc:def:crs:OGC:2:84'><ows:LowerCorner>5 45</ows:LowerCorner><ows:UpperCorner>6 46</ows:UpperCorner></ows:BoundingBox>
+      <ows:WGS84BoundingBox><ows:LowerCorner>5 45</ows:LowerCorner><ows:UpperCorner>6 46</ows:UpperCorner></ows:WGS84BoundingBox>
+      <GridCRS><GridBaseCRS>urn:ogc:def:crs:OGC:2:84</GridBaseCRS><GridType>urn:ogc:def:method:WCS:1.1:2dSimpleGrid</GridType><GridOrigin>5 46</GridOrigin><GridOffsets>0.01 -0.02</GridOffsets></GridCRS>
+    </SpatialDomain></Domain>
+    <SupportedFormat>image/tiff</SupportedFormat>
+  </CoverageDescription>
+  <CoverageDescription><Identifier>bare</Identifier>
+    <Domain><SpatialDomain>
+      <ows:BoundingBox crs='urn:ogc:def:crs:EPSG::4326'><ows:LowerCorner>45 5</ows:LowerCorner><ows:UpperCorner>46 6</ows:UpperCorner></ows:BoundingBox>
+      <ows:WGS84BoundingBox><ows:LowerCorner>5 45</ows:LowerCorner><ows:UpperCorner>6 46</ows:UpperCorner></ows:WGS84BoundingBox>
+      <GridCRS><GridBaseCRS>urn:ogc:def:crs:OGC:2:84</GridBaseCRS><GridType>urn:ogc:def:method:WCS:1.1:2dSimpleGrid</GridType><GridOrigin>5 46</GridOrigin><GridOffsets>0.01 -0.02</GridOffsets></GridCRS>
+    </SpatialDomain></Domain>
+    <SupportedFormat>image/tiff</SupportedFormat>
+  </CoverageDescription>
+</CoverageDescriptions>";
+
+        [Fact]
+        public void Version11CoveragesAreDescribed()
+        {
+            using (var server = new TestServer())
+            {
+                WCSMapServer wcs = Expand(server, "wcs11", Caps11, Describe11);
+                Assert.Equal("1.1.1", wcs.ProtocolVersion);
+                // a north-up grid steps down in y, and its resolution is still positive
+                var dem = (WCSMapLayer)wcs.Children.Single(c => ((WCSMapLayer)c).Identifier == "dem");
+                Assert.Equal(0.01, dem.FixedResolution.Value.X, 9);
+                Assert.Equal(0.02, dem.FixedResolution.Value.Y, 9);
+                // a grid with no limits leaves the other coverages readable
+                Assert.Contains(wcs.Children, c => ((WCSMapLayer)c).Identifier == "bare");
             }
         }
 

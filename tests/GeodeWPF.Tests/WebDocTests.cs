@@ -50,6 +50,15 @@ namespace GeodeWPF.Tests
                     Assert.Equal("II*\0binary", File.ReadAllText(parts[1].Document.Path));
                     Assert.Equal(doc.CacheExpiration, parts[1].CacheExpiration);
                 }
+
+                // a quoted boundary and a header name in any case; a body cut inside a part's
+                // header is an error
+                server.On("/quoted", "multipart/mixed; boundary=\"XyZ\"", "--XyZ\r\ncontent-type: text/xml\r\n\r\n<a/>\r\n--XyZ--\r\n");
+                using (WebDoc doc = WebDoc.GetWebDoc(new RemoteServerInfo(server.Url + "quoted"), "*/*", null, CancellationToken.None))
+                    Assert.Equal("text/xml", doc.GetMultipartResponseDocs().Single().ContentType);
+                server.On("/cut", "multipart/mixed; boundary=XyZ", "--XyZ\r\nContent-Type: text/xml\r\n\r\n<a/>\r\n--XyZ\r\nContent-Ty");
+                using (WebDoc doc = WebDoc.GetWebDoc(new RemoteServerInfo(server.Url + "cut"), "*/*", null, CancellationToken.None))
+                    Assert.Throws<IOException>(() => doc.GetMultipartResponseDocs());
             }
         }
 

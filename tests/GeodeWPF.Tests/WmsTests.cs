@@ -84,6 +84,17 @@ namespace GeodeWPF.Tests
                 Assert.Equal(-10, geo.MinX);
                 Assert.Equal(60, geo.MaxY);
                 Assert.Contains("EPSG:3857", roads.MapCoverage.CRS);
+                // the largest scale denominator gives the least zoom, the smallest the most
+                Assert.Equal(10.13, roads.MinRecommendedZoomLevel, 2);
+                Assert.Equal(19.09, roads.MaxRecommendedZoomLevel, 2);
+
+                // a self-closing layer ends where it stands
+                string nested = Caps130.Replace("<Layer><Name>rivers</Name>", "<Layer><Name>rivers</Name><Layer queryable='0'/>");
+                var caps = WMSUtils.ReadCapsFromStream(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(nested)), true, CancellationToken.None);
+                WMSLayerInfo nestedRivers = ((WMSLayerInfo)caps.DataSets.First()).Layers.Last();
+                Assert.Equal("Rivers", nestedRivers.Title);
+                Assert.Equal(new[] { "default", "blue" }, nestedRivers.Styles.Select(s => s.Name));
+                Assert.Null(nestedRivers.Layers.Single().Title);
             }
         }
 

@@ -29,7 +29,7 @@ namespace GeodeWPF.WFS
             // layers are accepted.
             if (!(map.Map is WFSMapLayer layer))
             {
-                throw new ArgumentException("map", "Map must be a WFSMapLayer");
+                throw new ArgumentException("Map must be a WFSMapLayer", "map");
             }
             return new WFSPreviewController(layer, previewer);
         }

@@ -94,9 +94,10 @@ namespace GeodeWPF.WFS
         protected override void DoDeactivate()
         {
             // Cancelling first lets the download observe its token; the wait is capped at half a
-            // second so deactivation never blocks the GUI for longer.
+            // second so deactivation never blocks the GUI for longer. It waits on a continuation,
+            // which ends normally however the download ends.
             this.dataDownloadTask?.CancelSource.Cancel();
-            this.dataDownloadTask?.Task.Wait(TimeSpan.FromMilliseconds(500));
+            this.dataDownloadTask?.Task.ContinueWith(t => { }).Wait(TimeSpan.FromMilliseconds(500));
             this.DataStatus = PreviewDataStatus.READY;
         }
 
@@ -335,11 +336,12 @@ namespace GeodeWPF.WFS
             );
             cancelToken.ThrowIfCancellationRequested();
             // The second thinning pass limits the total number of shapes to keep drawing on the
-            // GUI thread manageable.
+            // GUI thread manageable. New lists replace the last preview's, which the GUI thread
+            // may still be drawing.
             var simpPolys = SimplifyForPreview(importer.Polys, 2500);
-            this.previewPolys.AddRange(simpPolys);
+            this.previewPolys = new List<FixedMapPolyline>(simpPolys);
             var simpPoints = SimplifyForPreview(importer.Points, 4000);
-            this.previewPoints.AddRange(simpPoints);
+            this.previewPoints = new List<FixedMapPoint>(simpPoints);
             // This is true when either pass dropped items, so the preview can show that it is
             // incomplete.
             this.PreviewIsSimplified = (
@@ -350,8 +352,8 @@ namespace GeodeWPF.WFS
 
         private readonly WFSMapLayer map;
         private TileLayer previewTiles;
-        private readonly List<FixedMapPolyline> previewPolys = new List<FixedMapPolyline>();
-        private readonly List<FixedMapPoint> previewPoints = new List<FixedMapPoint>();
+        private List<FixedMapPolyline> previewPolys = new List<FixedMapPolyline>();
+        private List<FixedMapPoint> previewPoints = new List<FixedMapPoint>();
         private TaskInfo dataDownloadTask;
         private ActionCommand reqPreviewCmd;
         private ActionCommand cancelPreviewCmd;

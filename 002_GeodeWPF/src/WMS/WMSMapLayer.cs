@@ -225,8 +225,9 @@ namespace GeodeWPF.WMS
 		}
 
 		/// <summary>
-		/// Gives zoom = log2(d * 256 / (EARTH_CIRC_METERS * 0.00028)). For example, d = 43,854
-		/// gives log2(11,226,624 / 11,221) ≈ log2(1000.5) ≈ 10.
+		/// Gives zoom = log2(EARTH_CIRC_METERS / (d * 256 * 0.00028)), so a larger denominator is
+		/// a smaller zoom. For example, d = 545,979 gives log2(40,075,160 / 39,135) ≈ log2(1024)
+		/// = 10.
 		/// </summary>
 		private static double GetMapZoomForScaleDenom(double d)
 		{
@@ -236,17 +237,17 @@ namespace GeodeWPF.WMS
 			// other sources use 72 DPI, which makes finding the correct zoom level more problematic.
 			// https://en.wikipedia.org/wiki/Mercator_projection#Scale_factor
 			// https://wiki.openstreetmap.org/wiki/Mercator
-			return Math.Log((d * 256) / (WMSMapLayer.EARTH_CIRC_METERS * WMSMapLayer.WMS_PIXEL_WIDTH), 2);
+			return Math.Log(WMSMapLayer.EARTH_CIRC_METERS / (d * 256 * WMSMapLayer.WMS_PIXEL_WIDTH), 2);
 		}
 
 		/// <summary>
 		/// When both a scale hint and a denominator are present, the denominator wins because it is
-		/// applied last. The result is capped at 19 so that it never exceeds the default maximum
-		/// zoom.
+		/// applied last. The least zoom comes from the largest scale denominator. The result is
+		/// capped at 19 so that it never exceeds the default maximum zoom.
 		/// </summary>
 		private double CalcMinZoomLevel()
 		{
-			if (Double.IsNaN(MinScaleDenominator) && Double.IsNaN(MaxScaleHint))
+			if (Double.IsNaN(MaxScaleDenominator) && Double.IsNaN(MaxScaleHint))
 			{
 				return 1;
 			}
@@ -257,20 +258,20 @@ namespace GeodeWPF.WMS
 				// present.
 				retval = GetMapZoomForScaleHint(GeoBounds, MaxScaleHint);
 			}
-			if (!Double.IsNaN(MinScaleDenominator))
+			if (!Double.IsNaN(MaxScaleDenominator))
 			{
-				retval = GetMapZoomForScaleDenom(MinScaleDenominator);
+				retval = GetMapZoomForScaleDenom(MaxScaleDenominator);
 			}
 			return Math.Min(retval, 19);
 		}
 
 		/// <summary>
-		/// Non-positive limits are skipped here, because log2 of zero or a negative value gives
-		/// -infinity or NaN. The result is floored at 1.
+		/// Non-positive limits are skipped here, because they give an infinite or NaN zoom. The
+		/// most zoom comes from the smallest scale denominator. The result is floored at 1.
 		/// </summary>
 		private double CalcMaxZoomLevel()
 		{
-			if (Double.IsNaN(MaxScaleDenominator) && Double.IsNaN(MinScaleHint))
+			if (Double.IsNaN(MinScaleDenominator) && Double.IsNaN(MinScaleHint))
 			{
 				return 19;
 			}
@@ -279,9 +280,9 @@ namespace GeodeWPF.WMS
 			{
 				retval = GetMapZoomForScaleHint(GeoBounds, MinScaleHint);
 			}
-			if (!Double.IsNaN(MaxScaleDenominator) && MaxScaleDenominator > 0)
+			if (!Double.IsNaN(MinScaleDenominator) && MinScaleDenominator > 0)
 			{
-				retval = GetMapZoomForScaleDenom(MaxScaleDenominator);
+				retval = GetMapZoomForScaleDenom(MinScaleDenominator);
 			}
 			return Math.Max(retval, 1);  // should be at least 1...
 		}
@@ -441,10 +442,10 @@ namespace GeodeWPF.WMS
 
 		private WMSMapLayer AddOrReplaceLayer(WMSLayerInfo props, IWMSMapLayerOwner owner)
 		{
-			// Children are matched by KeyTitle only. Two siblings with the same title make
-			// SingleOrDefault throw InvalidOperationException, and a non-WMSMapLayer child would
-			// cause a NullReferenceException.
-			WMSMapLayer layer = ChildContainers.Where(child => (child as WMSMapLayer).KeyTitle == props.Title).Select(child => child as WMSMapLayer).SingleOrDefault();
+			// Children are matched by Name and KeyTitle, as the server matches its own, so two
+			// siblings that share a title stay apart. A non-WMSMapLayer child would cause a
+			// NullReferenceException.
+			WMSMapLayer layer = ChildContainers.Where(child => (child as WMSMapLayer).Name == props.ID && (child as WMSMapLayer).KeyTitle == props.Title).Select(child => child as WMSMapLayer).SingleOrDefault();
 			if (layer != null)
 			{
 				layer.UpdateProps(props);

@@ -76,6 +76,12 @@ namespace GeodeWPF.WMS
 					retval.Add(new PersistentMapParam("Favorite", l));
 				}
 			}
+			else if (IsFavorite)
+			{
+				// A favourite server whose layers were all unmarked is saved with a name no layer
+				// has, since no name at all reads back as every layer.
+				retval.Add(new PersistentMapParam("Favorite", string.Empty));
+			}
 			// A failure to pick a format leaves the output format out of the saved parameters
 			// rather than aborting the save.
 			try

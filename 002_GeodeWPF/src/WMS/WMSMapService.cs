@@ -75,7 +75,7 @@ namespace GeodeWPF.WMS
 		public override MapPreviewController GetPreviewController(MapInfo map, IMapPreviewer previewer)
         {
             if (!(map.Map is WMSMapLayer wmsLayer))
-                throw new ArgumentException("map", "Map must be a WMSMapLayer");
+                throw new ArgumentException("Map must be a WMSMapLayer", "map");
 
 			return new WMSPreviewController(wmsLayer, map.Style, map.Parameters, previewer);
         }

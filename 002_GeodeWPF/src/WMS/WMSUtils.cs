@@ -338,7 +338,11 @@ namespace GeodeWPF.WMS
                 // Wait for the response up to the timeout, and give up early when cancelToken
                 // fires. A TimeSpan over int.MaxValue milliseconds would overflow the cast.
                 if (!task.Wait((int) timeout.TotalMilliseconds, cancelToken))
+                {
+                    // Aborting ends the request, so a late response does not hold its connection.
+                    request.Abort();
                     throw new TimeoutException("Timed out waiting for a response.");
+                }
             }
             catch (OperationCanceledException)
             {

@@ -35,8 +35,9 @@ namespace GeodeWPF.WebUtils
         private static IList<WebDoc> GetEncapsulatedDocs(WebDoc webData)
         {
             // Get the document boundary string.
+            // The boundary may be given as a quoted string; the quotes are not part of it.
             string boundary = MediaTypeHeaderValue.Parse(webData.ContentType)
-                .Parameters.SingleOrDefault(x => x.Name == "boundary")?.Value;
+                .Parameters.SingleOrDefault(x => x.Name == "boundary")?.Value?.Trim('"');
             // Without a boundary there is no way to find where one part ends, so this fails rather
             // than return the whole body as one part.
             if (boundary == null)
@@ -55,9 +56,18 @@ namespace GeodeWPF.WebUtils
                 ScanToBoundary(fileStream, boundary);
                 SkipNewline(fileStream);
                 // GetNextDoc seeks to the end after the final "--" delimiter, which is what ends
-                // this loop; any epilogue after it is ignored.
-                while (fileStream.Position != fileStream.Length)
-                    childDocs.Add(GetNextDoc(fileStream, boundary, webData.CacheExpiration));
+                // this loop; any epilogue after it is ignored. If a part cannot be read, the
+                // parts read before it are released.
+                try
+                {
+                    while (fileStream.Position != fileStream.Length)
+                        childDocs.Add(GetNextDoc(fileStream, boundary, webData.CacheExpiration));
+                }
+                catch
+                {
+                    childDocs.ForEach(doc => doc.Dispose());
+                    throw;
+                }
             }
 
             return childDocs;
@@ -117,10 +127,10 @@ namespace GeodeWPF.WebUtils
         static IDictionary<string, string> GetHeader(Stream srcStream)
         {
             // A duplicate header name makes Add throw ArgumentException; lines without a colon are
-            // dropped.
-            var retVal = new Dictionary<string, string>();
+            // dropped. Header names are matched in any case.
+            var retVal = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Stops at the empty line that ends the part header, or at end of stream, where
-            // IsAtBlankLine returns false and ReadLine then returns an empty string.
+            // IsAtBlankLine also returns true.
             while (!IsAtBlankLine(srcStream))
             {
                 var line = ReadLine(srcStream);
@@ -136,13 +146,14 @@ namespace GeodeWPF.WebUtils
 
         /// <summary>
         /// Peeks one byte without consuming it; the position is always restored before returning.
+        /// The end of the stream counts as a blank line, since no header line can follow it.
         /// </summary>
         static bool IsAtBlankLine(Stream srcStream)
         {
             // Look at the next byte -- if it is a newline, we're at the end of the line
             int c = srcStream.ReadByte();
             if (c == -1)
-                return false;
+                return true;
 
             bool atBlankLine = (c == '\n' || c == '\r');
             // Restores the peeked byte so the caller sees it again.

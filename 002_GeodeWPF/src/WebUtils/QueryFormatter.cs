@@ -14,7 +14,7 @@ namespace GeodeWPF.WebUtils
         {
             var valuePairs = nvc.AllKeys
                 .Where(key => !String.IsNullOrWhiteSpace(key))
-                .SelectMany(key => nvc.GetValues(key), (key, value) => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString((value ?? "")))
+                .SelectMany(key => nvc.GetValues(key) ?? new string[] { null }, (key, value) => Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString((value ?? "")))
                 .ToArray();
             return String.Join("&", valuePairs);
         }

@@ -185,7 +185,11 @@ namespace GeodeWPF.WebUtils
             {
                 // If the response times out or is cancelled by the token, go ahead and throw it so the import process will catch it
                 if (!getResponse.Wait((int)timeout.TotalMilliseconds, cancelToken))
+                {
+                    // Aborting ends the request, so a late response does not hold its connection.
+                    req.Abort();
                     throw new TimeoutException("Timed out waiting for a response.");
+                }
             }
             catch (OperationCanceledException)
             {

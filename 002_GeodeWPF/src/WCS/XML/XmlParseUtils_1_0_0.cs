@@ -344,6 +344,8 @@ namespace GeodeWPF.WCS.XML
                 query["HEIGHT"] = size.Value.Height.ToString(CultureInfo.InvariantCulture);
             }
             query["FORMAT"] = format;
+            if (interpolation != null)
+                query["INTERPOLATION"] = interpolation;
             query["STORE"] = "false";
 
             // This is a plain assignment, and the string QueryFormatter returns has no leading

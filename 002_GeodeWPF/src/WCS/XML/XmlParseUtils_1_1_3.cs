@@ -326,8 +326,11 @@ namespace GeodeWPF.WCS.XML
 		/// Resolution is degrees per grid cell, e.g. bounds 360 degrees wide over a domain from 0
 		/// to 720 give an x resolution of 0.5. Index 0 must be the x axis and index 1 the y axis.
 		/// </summary>
-		private static Vector CalcLatLonRes(LatLonBounds llBounds, DomainDescription domain)
+		private static Vector? CalcLatLonRes(LatLonBounds llBounds, DomainDescription domain)
 		{
+			// Without grid limits the resolution is unknown.
+			if (domain.HighLimits == null || domain.LowLimits == null)
+				return null;
 			// this formula is prone to round-off errors for WCS 1.0, where
 			//		LatLonBounds.West is -180 and LatLonBounds.East is a huge
 			//		number slightly less than 360.  If they are recalculated
@@ -400,8 +403,10 @@ namespace GeodeWPF.WCS.XML
 					var height = maxy - miny;
 					// The number of cells is the extent divided by the step, e.g. a width of 10
 					// with an offset of 0.5 gives an x size of 20.
-					var xsize = width / offsets[0];
-					var ysize = height / offsets[1];
+					// The steps are signed, and the usual north-up grid steps down in y, so the
+					// sizes take their magnitude.
+					var xsize = Math.Abs(width / offsets[0]);
+					var ysize = Math.Abs(height / offsets[1]);
 					domain.LowLimits = new double[] { 0, 0 };
 					domain.HighLimits = new[] { xsize, ysize };
 					// For a CRS whose axis order is not x,y, the limits are swapped so index 0

@@ -224,7 +224,7 @@ namespace GeodeWPF.WCS.XML
         private static string[] GetCrsAxes(DomainDescription gridDescription, CoverageDescriptionType rawDescription)
         {
             // Cloned so that the rearranging below cannot change the domain's own label array.
-            var crsAxes = (string[])gridDescription.AxisLabels.Clone();
+            var crsAxes = (string[])gridDescription.AxisLabels?.Clone();
             EnvelopeType env = rawDescription.boundedBy.Item as EnvelopeType;
             if (env != null)
             {
@@ -232,7 +232,7 @@ namespace GeodeWPF.WCS.XML
                     crsAxes = env.axisLabels.Split();
             }
 
-            if (gridDescription.AxisOrder != null)
+            if (gridDescription.AxisOrder != null && crsAxes != null)
             {
                 // mockup WCS reports crs order #0->0, #1->1, #2->2 in the envelope and axis order 1->#0, 2->#1, 3->#2
                 var axes = (string[])crsAxes.Clone();
@@ -305,7 +305,7 @@ namespace GeodeWPF.WCS.XML
             var crsRect = GetCrsBounds(rawDescription, domainDesc.AxisOrder);
 
             var crsBounds = crsRect.HasValue ?
-                new MapCRSBounds(domainDesc.SrsName, crsRect.Value.Left, crsRect.Value.Right, crsRect.Value.Bottom, crsRect.Value.Top) :
+                new MapCRSBounds(domainDesc.SrsName, crsRect.Value.Left, crsRect.Value.Right, crsRect.Value.Top, crsRect.Value.Bottom) :
                 null;
 
             var resolution = CalcLatLonRes(domainDesc);

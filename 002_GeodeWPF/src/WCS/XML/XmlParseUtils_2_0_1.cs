@@ -120,7 +120,7 @@ namespace GeodeWPF.WCS.XML
             // Supported CRSs and interpolations come from untyped extension elements matched by
             // local name, so namespace prefixes make no difference. Their text is trimmed because
             // servers may put whitespace around the URIs.
-            if (mydata.ServiceMetadata.Extension?.Any != null)
+            if (mydata.ServiceMetadata?.Extension?.Any != null)
             {
                 var elements = mydata.ServiceMetadata.Extension.Any;
                 svrCaps.GlobalSRS = elements.Where(element => element.LocalName == "crsSupported").Select(element => element.InnerText.Trim()).ToList();

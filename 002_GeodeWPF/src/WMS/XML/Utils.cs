@@ -296,9 +296,13 @@ namespace GeodeWPF.WMS.XML {
                 AddLayerAttribute(layer, xreader);
                 cancelToken.ThrowIfCancellationRequested();
             }
-            // Steps off the attribute list into the element content. For a self-closing Layer this
-            // lands on whatever follows it, which the loop below then treats as this layer's
-            // content.
+            // Steps off the attribute list into the element content. A self-closing Layer has
+            // none, so the reader moves past it and the layer ends here.
+            xreader.MoveToElement();
+            if (xreader.IsEmptyElement) {
+                xreader.Read();
+                return;
+            }
             xreader.Read();
             //move content excludes any JUNK nodes reactivity comment nodes
             xreader.MoveToContent();
