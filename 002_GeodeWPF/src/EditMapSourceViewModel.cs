@@ -140,7 +140,9 @@ namespace GeodeWPF
                     isValidTitle = false;
                     throw new ArgumentException("Title cannot be empty.");
                 }
-                if (SetProperty(ref title, value))
+                // A title typed back after a rejected one is valid again even though it is
+                // unchanged.
+                if (SetProperty(ref title, value) | !isValidTitle)
                 {
                     isValidTitle = true;
                     OnPropertyChanged(nameof(IsAcceptableServer));
@@ -208,6 +210,12 @@ namespace GeodeWPF
             if (string.IsNullOrWhiteSpace(uri))
             {
                 isValidURI = false;
+                // As for an address that fails, an earlier validation no longer holds.
+                IsValidated = false;
+                LastValidationMessage = VALIDATION_REQUIRED_MSG;
+                ValidationStatus = MapSourceValidationStatus.REQUIRED;
+                validateCommand.OnCanExecuteChanged();
+                ServerProperties = Array.Empty<ServerProperty>();
             }
             else
             {
@@ -400,6 +408,8 @@ namespace GeodeWPF
             if (IsValidating)
                 return;
             IsValidating = true;
+            // The server counts as validated again only when this run succeeds.
+            IsValidated = false;
             ValidationStatus = MapSourceValidationStatus.RUNNING;
             LastValidationMessage = VALIDATION_RUNNING_MSG;
             cancelTokenSource = new CancellationTokenSource();
@@ -430,7 +440,8 @@ namespace GeodeWPF
         {
             IsValidating = false;
             // Dropping the source makes the cancel command unavailable and lets a later
-            // StartValidation create a fresh one; the old source is not disposed here.
+            // StartValidation create a fresh one; the finished task no longer needs it.
+            cancelTokenSource?.Dispose();
             cancelTokenSource = null;
             if (t.IsCanceled)
             {

@@ -521,9 +521,10 @@ namespace GeodeWPF
 
                     // await a response from the parent application process
                     var readop = Task.Factory.FromAsync(client.BeginRead, client.EndRead, data, 0, data.Length, null, TaskCreationOptions.None);
-                    // If the wait times out, readop.Result below blocks until the read completes;
-                    // the timeout limits only how long before the fault check.
-                    readop.Wait((int)timeout.TotalMilliseconds);
+                    // A parent that does not reply within the timeout is given up on; closing the
+                    // pipe ends the pending read.
+                    if (!readop.Wait((int)timeout.TotalMilliseconds))
+                        throw new TimeoutException("The parent application did not reply in time.");
                     if (readop.IsFaulted) { throw new AggregateException("Failed to read response from parent application.", readop.Exception); }
 
 

@@ -75,6 +75,12 @@ namespace GeodeWPF.Tests
                 byte[] reply = Connect(parent).SendMessage(new Dictionary<string, string> { { "target", "help" }, { "topic", "42" } });
                 Assert.Equal("topic 42", Encoding.Unicode.GetString(reply));
             }
+            // a parent that takes the message but does not answer in time is given up on
+            using (var parent = new FakeParent(1, m => { System.Threading.Thread.Sleep(2500); return "late"; }))
+            {
+                var app = new ParentApp { ParentID = parent.Id, Timeout = TimeSpan.FromSeconds(1) };
+                Assert.Throws<TimeoutException>(() => app.SendMessage(new Dictionary<string, string> { { "target", "help" } }));
+            }
             var alone = new ParentApp { ParentID = 0 };
             Assert.False(alone.HasParent);
             Assert.Empty(alone.SendMessage(new Dictionary<string, string> { { "target", "exit" } }));

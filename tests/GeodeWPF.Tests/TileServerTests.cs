@@ -91,6 +91,10 @@ namespace GeodeWPF.Tests
                 var manager = new MapTilesSessionManager(server.Url.TrimEnd('/'), "BAD", new MapTilesSessionRequest());
                 var ex = Assert.ThrowsAny<Exception>(() => manager.GetApiSessionAsync().GetAwaiter().GetResult());
                 Assert.Contains("API key not valid.", ex.Message);
+
+                // the failed creation is not handed to the next caller, who gets a new session
+                server.On("/v1/createSession", "application/json", SessionJson.Replace("EXPIRY", DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds().ToString()));
+                Assert.True(manager.GetApiSessionAsync().Result.HasTimeLeft(TimeSpan.FromMinutes(30)));
             }
         }
     }

@@ -147,9 +147,11 @@ namespace GeodeWPF.Controls
     {
       var upDown = (FloatingNumericUpDown)obj;
       // Re-assigning through the clamping setter may change the value again and re-enter this
-      // callback; the nested call sees an already clamped value and stops.
+      // callback; the nested call sees an already clamped value, stops and raises the event, so
+      // the outer call raises it only when the value was not clamped.
       upDown.Value = (double)args.NewValue;
-      upDown.RaiseEvent(new FloatingNumericValueChangedEventArgs(ValueChangedEvent, upDown.Value));
+      if (upDown.Value == (double)args.NewValue)
+        upDown.RaiseEvent(new FloatingNumericValueChangedEventArgs(ValueChangedEvent, upDown.Value));
     }
 
     private void UpButton_OnClick(object sender, RoutedEventArgs e)
@@ -378,11 +380,11 @@ namespace GeodeWPF.Controls
         this.NumericText.SelectionStart, this.NumericText.SelectionLength);
       var pos = e.GetPosition(this.NumericText);
       int posIndex = this.NumericText.GetCharacterIndexFromPoint(pos, true);
-      // Shifts the drop index to account for moving the selected text out. Dragged text is used,
-      // not the drop's data.
+      // Shifts the drop index to account for moving the selected text out; a drop before the
+      // selection keeps its index. Dragged text is used, not the drop's data.
       posIndex = (this.NumericText.SelectionStart < posIndex)
         ? posIndex - this.NumericText.SelectionLength
-        : posIndex + this.NumericText.SelectionLength;
+        : posIndex;
       string newValue = remainingText.Insert(posIndex, this.NumericText.SelectedText);
       e.Handled = !this.IsTextValidInput(newValue);
     }

@@ -49,7 +49,7 @@ namespace GeodeWPF.Google
 				{
 					return apiSession;
 				}
-				else if (pendingSessionTask != null)
+				else if (pendingSessionTask != null && !pendingSessionTask.IsFaulted)
 				{
 					pendingTaskToWaitFor = pendingSessionTask;
 				}
@@ -62,8 +62,8 @@ namespace GeodeWPF.Google
 				}
 			}
 
-			// If creation throws, the exception reaches every waiter, and pendingSessionTask stays
-			// set, so later callers get the same failed task.
+			// If creation throws, the exception reaches every waiter; a later caller finds the
+			// failed task and starts a new creation.
 			var retSession = await pendingTaskToWaitFor;
 			// Only the caller that started creation stores the result and clears the pending task.
 			if (performUpdate)

@@ -99,7 +99,7 @@ namespace GeodeWPF.Utils
       // press point then becomes the reference.
       if (initialPosition != null)
       {
-        if (Math.Abs(curPosition.X - initialPosition.Value.X) >= System.Windows.SystemParameters.MinimumVerticalDragDistance)
+        if (Math.Abs(curPosition.X - initialPosition.Value.X) >= System.Windows.SystemParameters.MinimumHorizontalDragDistance)
         {
           lastPosition     = initialPosition;
           initialPosition  = null;

@@ -166,6 +166,10 @@ namespace GeodeWPF.Utils
                     {
                         dragPositions[map] = null;
                         map.ReleaseMouseCapture();
+                        // The cached press goes too, so the next event reloads the cleared entry,
+                        // and an unfinished extents box leaves the map.
+                        lastMap = null;
+                        map.Children.Remove(extentsMarker);
                     }
 
                     if (v == MapDragBehavior.NONE)
