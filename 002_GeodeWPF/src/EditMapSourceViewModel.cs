@@ -211,11 +211,7 @@ namespace GeodeWPF
             {
                 isValidURI = false;
                 // As for an address that fails, an earlier validation no longer holds.
-                IsValidated = false;
-                LastValidationMessage = VALIDATION_REQUIRED_MSG;
-                ValidationStatus = MapSourceValidationStatus.REQUIRED;
-                validateCommand.OnCanExecuteChanged();
-                ServerProperties = Array.Empty<ServerProperty>();
+                ResetValidation();
             }
             else
             {
@@ -237,14 +233,22 @@ namespace GeodeWPF
                 }
                 finally
                 {
-                    isValidated = false;
-                    LastValidationMessage = VALIDATION_REQUIRED_MSG;
-                    ValidationStatus = MapSourceValidationStatus.REQUIRED;
-                    validateCommand.OnCanExecuteChanged();
-                    ServerProperties = Array.Empty<ServerProperty>();
-                    OnPropertyChanged(nameof(IsAcceptableServer));
+                    ResetValidation();
                 }
             }
+        }
+
+        /// <summary>
+        /// A changed address invalidates any earlier validation result and server properties.
+        /// </summary>
+        private void ResetValidation()
+        {
+            isValidated = false;
+            LastValidationMessage = VALIDATION_REQUIRED_MSG;
+            ValidationStatus = MapSourceValidationStatus.REQUIRED;
+            validateCommand.OnCanExecuteChanged();
+            ServerProperties = Array.Empty<ServerProperty>();
+            OnPropertyChanged(nameof(IsAcceptableServer));
         }
 
         public bool? AllowRedirects
