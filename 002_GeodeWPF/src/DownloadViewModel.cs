@@ -146,8 +146,8 @@ namespace GeodeWPF
 
         public bool IsIndeterminiteProgress
         {
-            get { return this.indeterminite; }
-            set { this.SetProperty(ref this.indeterminite, value); }
+            get { return this.indeterminate; }
+            set { this.SetProperty(ref this.indeterminate, value); }
         }
 
         public int PercentComplete
@@ -795,7 +795,7 @@ namespace GeodeWPF
         private bool showErrorMessage;
 
         private Dispatcher dispatcher;
-        private bool indeterminite;
+        private bool indeterminate;
         private int percentComplete;
         private string progressMessage;
 

@@ -14,7 +14,7 @@ namespace GeodeWPF.Model
     {
       // Copies the input into a read-only list, so later changes to the caller's sequence are not
       // seen.
-      this.TextItems = (IList<AttributionText>) new ReadOnlyCollection<AttributionText>((IList<AttributionText>) new List<AttributionText>(textItems));
+      this.TextItems = new ReadOnlyCollection<AttributionText>(new List<AttributionText>(textItems));
       this.WatermarkImageSource = watermarkImageSource;
     }
 

@@ -36,17 +36,17 @@ namespace GeodeWPF.Model
       List<AttributionText> attributionTextList = new List<AttributionText>();
       if (string.IsNullOrEmpty(source))
         return attributionTextList;
-      int index1 = 0;
-      for (int startIndex = 0; startIndex < source.Length; ++startIndex)
+      int plainStart = 0;
+      for (int index = 0; index < source.Length; ++index)
       {
-        if (source[startIndex] == '{')
+        if (source[index] == '{')
         {
-          int index2 = source.IndexOf('}', startIndex);
-          if (index2 > startIndex)
+          int closeIndex = source.IndexOf('}', index);
+          if (closeIndex > index)
           {
-            if (index1 < startIndex)
+            if (plainStart < index)
             {
-              string text = source.Substring(index1, startIndex - index1);
+              string text = source.Substring(plainStart, index - plainStart);
               // Leading space is trimmed only before the first item, and trailing space only after
               // the last.
               if (attributionTextList.Count == 0)
@@ -54,31 +54,31 @@ namespace GeodeWPF.Model
               if (text.Length > 0)
                 attributionTextList.Add(new AttributionText(text));
             }
-            Match match = AttributionText.TextUrlMatcher.Match(source, startIndex + 1, index2 - startIndex - 1);
+            Match match = TextUrlMatcher.Match(source, index + 1, closeIndex - index - 1);
             if (match.Success)
             {
               string uri = match.Groups[1].Value.Trim();
-              string str = match.Groups[2].Value.Trim();
+              string linkText = match.Groups[2].Value.Trim();
               // When no URI comes before the comma, the text is used as the URI too.
               if (uri.Length == 0)
-                uri = str;
-              if (str.Length > 0)
-                attributionTextList.Add(new AttributionText(str, uri));
+                uri = linkText;
+              if (linkText.Length > 0)
+                attributionTextList.Add(new AttributionText(linkText, uri));
             }
             else
             {
-              string text = source.Substring(startIndex + 1, index2 - startIndex - 1).Trim();
+              string text = source.Substring(index + 1, closeIndex - index - 1).Trim();
               if (text.Length > 0)
                 attributionTextList.Add(new AttributionText(text, text));
             }
-            startIndex = index2;
-            index1 = index2 + 1;
+            index = closeIndex;
+            plainStart = closeIndex + 1;
           }
         }
       }
-      if (index1 < source.Length)
+      if (plainStart < source.Length)
       {
-        string text = source.Substring(index1).TrimEnd();
+        string text = source.Substring(plainStart).TrimEnd();
         if (text.Length > 0)
           attributionTextList.Add(new AttributionText(text));
       }
@@ -105,7 +105,7 @@ namespace GeodeWPF.Model
 
     public bool Equals(AttributionText other)
     {
-      if (object.ReferenceEquals((object) this, (object) other))
+      if (object.ReferenceEquals(this, other))
         return true;
       return other != null && other.Text == this.Text && other.NavigationUri == this.NavigationUri && other.Visibility == this.Visibility;
     }

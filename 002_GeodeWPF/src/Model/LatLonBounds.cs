@@ -210,6 +210,6 @@ namespace GeodeWPF.Model
 		/// Whole-world box. Its west edge is already below zero, so normalization leaves it
 		/// unchanged.
 		/// </summary>
-		private static LatLonBounds allBounds = new LatLonBounds(-180, 180, 90, -90);
+		private static LatLonBounds allBounds = new LatLonBounds(NORM_MIN_WEST, NORM_MAX_EAST, MAX_NORTH, MIN_SOUTH);
 	}
 }

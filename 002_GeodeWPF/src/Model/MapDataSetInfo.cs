@@ -23,15 +23,15 @@ namespace GeodeWPF.Model
 
     public string Abstract { get; set; }
 
-    public IList<string> Keywords { get; } = (IList<string>) new List<string>();
+    public IList<string> Keywords { get; } = new List<string>();
 
     public LatLonBounds GeoBounds { get; set; }
 
-    public ICollection<MapCRSBounds> CRSBounds { get; set; } = (ICollection<MapCRSBounds>) new List<MapCRSBounds>();
+    public ICollection<MapCRSBounds> CRSBounds { get; set; } = new List<MapCRSBounds>();
 
-    public ICollection<string> DataSRS { get; set; } = (ICollection<string>) new List<string>();
+    public ICollection<string> DataSRS { get; set; } = new List<string>();
 
-    public ICollection<string> DataOutputFormats { get; set; } = (ICollection<string>) new List<string>();
+    public ICollection<string> DataOutputFormats { get; set; } = new List<string>();
 
     /// <summary>
     /// Copies the collections into new lists, but LatLonBounds is copied by reference.
@@ -42,11 +42,11 @@ namespace GeodeWPF.Model
       this.Title = src.Title;
       this.Abstract = src.Abstract;
       this.Keywords.Clear();
-      this.Keywords.AddRange<string>((IEnumerable<string>) src.Keywords);
+      this.Keywords.AddRange(src.Keywords);
       this.GeoBounds = src.GeoBounds;
-      this.CRSBounds = (ICollection<MapCRSBounds>) new List<MapCRSBounds>((IEnumerable<MapCRSBounds>) src.CRSBounds);
-      this.DataSRS = (ICollection<string>) new List<string>((IEnumerable<string>) src.DataSRS);
-      this.DataOutputFormats = (ICollection<string>) new List<string>((IEnumerable<string>) src.DataOutputFormats);
+      this.CRSBounds = new List<MapCRSBounds>(src.CRSBounds);
+      this.DataSRS = new List<string>(src.DataSRS);
+      this.DataOutputFormats = new List<string>(src.DataOutputFormats);
     }
   }
 }

@@ -12,7 +12,7 @@ namespace GeodeWPF.Model
 
     public string Abstract { get; set; }
 
-    public IList<string> Keywords { get; } = (IList<string>) new List<string>();
+    public IList<string> Keywords { get; } = new List<string>();
 
     public string OnlineResource { get; set; }
 
@@ -24,10 +24,10 @@ namespace GeodeWPF.Model
 
     public MMRVersion ProtocolVersion { get; set; }
 
-    public ICollection<string> GlobalSRS { get; set; } = (ICollection<string>) new List<string>();
+    public ICollection<string> GlobalSRS { get; set; } = new List<string>();
 
-    public ICollection<string> GlobalOutputFormats { get; set; } = (ICollection<string>) new List<string>();
+    public ICollection<string> GlobalOutputFormats { get; set; } = new List<string>();
 
-    public ICollection<MapDataSetInfo> DataSets { get; set; } = (ICollection<MapDataSetInfo>) new List<MapDataSetInfo>();
+    public ICollection<MapDataSetInfo> DataSets { get; set; } = new List<MapDataSetInfo>();
   }
 }

@@ -10,12 +10,12 @@ namespace GeodeWPF.Model
   public class ServerProperty
   {
     public ServerProperty()
-      : this(string.Empty, string.Empty, (IList<ServerProperty>) new List<ServerProperty>())
+      : this(string.Empty, string.Empty, new List<ServerProperty>())
     {
     }
 
     public ServerProperty(string title, string value)
-      : this(title, value, (IList<ServerProperty>) new List<ServerProperty>())
+      : this(title, value, new List<ServerProperty>())
     {
     }
 

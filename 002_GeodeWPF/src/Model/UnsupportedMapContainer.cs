@@ -19,8 +19,7 @@ namespace GeodeWPF.Model
       // Children are wrapped the same way and share the parent's reason.
       foreach (PersistentMapContainer child in pmc.Children)
       {
-        UnsupportedMapContainer child1 = new UnsupportedMapContainer(child, reason);
-        this.AddChildContainer((MapContainer) child1);
+        this.AddChildContainer(new UnsupportedMapContainer(child, reason));
       }
     }
 

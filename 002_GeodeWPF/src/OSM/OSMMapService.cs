@@ -27,17 +27,17 @@ namespace GeodeWPF.OSM
       RemoteProtocol protocol = RemoteProtocol.XYZ;
       if (pmc.Protocol == "OSM")
         protocol = RemoteProtocol.OSM;
-      return (MapContainer) new OSMMapServer(pmc, protocol);
+      return new OSMMapServer(pmc, protocol);
     }
 
     public override MapPreviewController GetPreviewController(
       MapInfo map,
       IMapPreviewer previewer)
     {
-      OSMMapServer map1 = map.Map as OSMMapServer;
-      if (map1 == null)
+      OSMMapServer server = map.Map as OSMMapServer;
+      if (server == null)
         throw new ArgumentException("Map must be an OSMMapServer", "map");
-      return (MapPreviewController) new OSMPreviewController(map1, previewer);
+      return new OSMPreviewController(server, previewer);
     }
 
     public override IList<ServerProperty> GetServerProperties(
@@ -47,22 +47,22 @@ namespace GeodeWPF.OSM
     {
       // Each listed server ID is probed separately, so one bad mirror fails the whole check.
       ICollection<string> serverIdsFromUri = OSMUtils.GetServerIdsFromUri(rsi.URI);
-      foreach (string s in (IEnumerable<string>) serverIdsFromUri)
+      foreach (string s in serverIdsFromUri)
       {
         cancelToken.ThrowIfCancellationRequested();
         try
         {
           // Fetches one fixed tile at zoom 7 as a probe; only success or failure matters, and the
           // image is discarded.
-          OSMUtils.GetTileImage(rsi, s, 7, 63, 42, (IProgress<Tuple<double, long>>) null, cancelToken);
+          OSMUtils.GetTileImage(rsi, s, 7, 63, 42, null, cancelToken);
         }
         catch (Exception ex)
         {
           // Wraps the failure so the message names the server ID that failed.
-          throw new ApplicationException(string.Format("Tile Server \"{0}\" did not return a valid tile:\n{1}", (object) s, (object) ex.GetChainedMessage()), ex);
+          throw new ApplicationException(string.Format("Tile Server \"{0}\" did not return a valid tile:\n{1}", s, ex.GetChainedMessage()), ex);
         }
       }
-      return (IList<ServerProperty>) new List<ServerProperty>(1)
+      return new List<ServerProperty>(1)
       {
         new ServerProperty("Tile Servers", serverIdsFromUri.Count.ToString())
       };
@@ -70,14 +70,14 @@ namespace GeodeWPF.OSM
 
     public override string ValidateAndFixServerURI(string uri)
     {
-      string uri1 = OSMUtils.UnhexifyUri(uri);
+      string unhexifiedUri = OSMUtils.UnhexifyUri(uri);
       // Called only to make sure the URI can be expanded into a tile URI; it throws on a malformed
       // template. The result is not used.
-      OSMUtils.GetTileUri(uri1, OSMUtils.GetServerIdsFromUri(uri1).First<string>(), 1, 1, 1);
-      return uri1;
+      OSMUtils.GetTileUri(unhexifiedUri, OSMUtils.GetServerIdsFromUri(unhexifiedUri).First(), 1, 1, 1);
+      return unhexifiedUri;
     }
 
-    public override IList<string> GetSupportedProtocolVersions() => (IList<string>) null;
+    public override IList<string> GetSupportedProtocolVersions() => null;
 
     protected override ConcurrentQueue<DownloadTile> GetDownloadTiles(
       MapInfo map,
@@ -86,79 +86,78 @@ namespace GeodeWPF.OSM
     {
       // Picks the zoom where the area's width in tile pixels best matches the requested width.
       // Example: 1024 px over 90 degrees gives log2(1024*360/(90*256)) = log2(16) = 4.
-      int zoom = (int) Math.Round(Math.Log(downloadSize.Width * 360.0 / ((downloadArea.East - downloadArea.West) * 256.0), 2.0));
-      System.Windows.Point tilePos1 = OSMUtils.WorldToTilePos(downloadArea.West, downloadArea.North, zoom);
-      System.Windows.Point tilePos2 = OSMUtils.WorldToTilePos(downloadArea.East, downloadArea.South, zoom);
+      int zoom = (int) Math.Round(Math.Log(downloadSize.Width * 360.0 / ((downloadArea.East - downloadArea.West) * OSM_DOWNLOAD_TILESIZE), 2.0));
+      System.Windows.Point northWestPos = OSMUtils.WorldToTilePos(downloadArea.West, downloadArea.North, zoom);
+      System.Windows.Point southEastPos = OSMUtils.WorldToTilePos(downloadArea.East, downloadArea.South, zoom);
       // The pixel offsets inside the corner tiles become the crop edges of the first and last tile
       // in each row and column.
-      int num1 = (int) Math.Round((tilePos1.X - Math.Floor(tilePos1.X)) * 256.0);
-      int num2 = (int) Math.Round((tilePos1.Y - Math.Floor(tilePos1.Y)) * 256.0);
-      int num3 = (int) Math.Round((tilePos2.X - Math.Floor(tilePos2.X)) * 256.0);
-      int num4 = (int) Math.Round((tilePos2.Y - Math.Floor(tilePos2.Y)) * 256.0);
-      int num5 = (int) Math.Floor(tilePos1.X);
-      int num6 = (int) Math.Floor(tilePos2.X);
-      int num7 = (int) Math.Floor(tilePos1.Y);
-      int num8 = (int) Math.Floor(tilePos2.Y);
-      // A start offset of 256 means the edge lies exactly on the next tile, so start one tile
-      // later with no crop.
-      if (num1 == 256)
+      int startOffsetX = (int) Math.Round((northWestPos.X - Math.Floor(northWestPos.X)) * OSM_DOWNLOAD_TILESIZE);
+      int startOffsetY = (int) Math.Round((northWestPos.Y - Math.Floor(northWestPos.Y)) * OSM_DOWNLOAD_TILESIZE);
+      int endOffsetX = (int) Math.Round((southEastPos.X - Math.Floor(southEastPos.X)) * OSM_DOWNLOAD_TILESIZE);
+      int endOffsetY = (int) Math.Round((southEastPos.Y - Math.Floor(southEastPos.Y)) * OSM_DOWNLOAD_TILESIZE);
+      int firstTileX = (int) Math.Floor(northWestPos.X);
+      int lastTileX = (int) Math.Floor(southEastPos.X);
+      int firstTileY = (int) Math.Floor(northWestPos.Y);
+      int lastTileY = (int) Math.Floor(southEastPos.Y);
+      // A start offset of a whole tile means the edge lies exactly on the next tile, so start one
+      // tile later with no crop.
+      if (startOffsetX == OSM_DOWNLOAD_TILESIZE)
       {
-        ++num5;
-        num1 = 0;
+        ++firstTileX;
+        startOffsetX = 0;
       }
       // An end offset of 0 means the edge lies exactly on a tile boundary, so finish at the
       // previous tile and keep all of it.
-      if (num3 == 0)
+      if (endOffsetX == 0)
       {
-        --num6;
-        num3 = 256;
+        --lastTileX;
+        endOffsetX = OSM_DOWNLOAD_TILESIZE;
       }
-      if (num2 == 256)
+      if (startOffsetY == OSM_DOWNLOAD_TILESIZE)
       {
-        ++num7;
-        num2 = 0;
+        ++firstTileY;
+        startOffsetY = 0;
       }
-      if (num4 == 0)
+      if (endOffsetY == 0)
       {
-        --num8;
-        num4 = 256;
+        --lastTileY;
+        endOffsetY = OSM_DOWNLOAD_TILESIZE;
       }
       // Visible width and height of the first column and first row, used to place the later tiles.
-      int num9 = 256 - num1;
-      int num10 = 256 - num2;
-      int num11 = 1 << zoom;
+      int firstColumnWidth = OSM_DOWNLOAD_TILESIZE - startOffsetX;
+      int firstRowHeight = OSM_DOWNLOAD_TILESIZE - startOffsetY;
+      int tilesPerSide = 1 << zoom;
       // The area crosses the antimeridian, so the end column is pushed past the world width and
-      // wrapped back at line 127.
-      if (num6 < num5)
-        num6 += num11;
+      // wrapped back when each tile's X is set.
+      if (lastTileX < firstTileX)
+        lastTileX += tilesPerSide;
       RemoteServerInfo rsi = map.RemoteServerInfoProvider?.RemoteServerInfo ?? map.Map.RemoteServerInfo;
       // Server IDs are handed out in turn. This fails on an empty list, because Next indexes
       // position 0.
-      OSMMapService.ServerIDCycle serverIdCycle = new OSMMapService.ServerIDCycle((map.Map as IServerIdsProvider)?.ServerIds ?? new List<string>());
+      ServerIDCycle serverIdCycle = new ServerIDCycle((map.Map as IServerIdsProvider)?.ServerIds ?? new List<string>());
       ConcurrentQueue<DownloadTile> downloadTiles = new ConcurrentQueue<DownloadTile>();
-      for (int x = num5; x <= num6; ++x)
+      for (int x = firstTileX; x <= lastTileX; ++x)
       {
-        for (int y = num7; y <= num8; ++y)
+        for (int y = firstTileY; y <= lastTileY; ++y)
         {
-          OSMMapService.OSMDownloadTile osmDownloadTile = new OSMMapService.OSMDownloadTile();
-          osmDownloadTile.RSI = rsi;
-          osmDownloadTile.ServerID = serverIdCycle.Next();
-          osmDownloadTile.Zoom = zoom;
-          osmDownloadTile.X = x >= num11 ? x - num11 : x;
-          osmDownloadTile.Y = y;
-          osmDownloadTile.ServerY = (map.Map as OSMMapServer)?.YAxisIsBottomUp == true ? num11 - 1 - y : y;
-          OSMMapService.OSMDownloadTile tile = osmDownloadTile;
+          OSMDownloadTile tile = new OSMDownloadTile();
+          tile.RSI = rsi;
+          tile.ServerID = serverIdCycle.Next();
+          tile.Zoom = zoom;
+          tile.X = x >= tilesPerSide ? x - tilesPerSide : x;
+          tile.Y = y;
+          tile.ServerY = (map.Map as OSMMapServer)?.YAxisIsBottomUp == true ? tilesPerSide - 1 - y : y;
           // Only the first column and row are cropped at the start; the last ones are cropped at
           // the end, and a single column or row at both.
-          int xOffset = x == num5 ? num1 : 0;
-          int yOffset = y == num7 ? num2 : 0;
-          int width = (x == num6 ? num3 : 256) - xOffset;
-          int height = (y == num8 ? num4 : 256) - yOffset;
+          int xOffset = x == firstTileX ? startOffsetX : 0;
+          int yOffset = y == firstTileY ? startOffsetY : 0;
+          int width = (x == lastTileX ? endOffsetX : OSM_DOWNLOAD_TILESIZE) - xOffset;
+          int height = (y == lastTileY ? endOffsetY : OSM_DOWNLOAD_TILESIZE) - yOffset;
           tile.CropRect = new Int32Rect(xOffset, yOffset, width, height);
           // Tiles after the first are placed after the first tile's cropped width and height; the
           // first tile sits at 0.
-          tile.ImagePos = new System.Drawing.Point(Math.Max((x - num5 - 1) * 256 + num9, 0), Math.Max((y - num7 - 1) * 256 + num10, 0));
-          downloadTiles.Enqueue((DownloadTile) tile);
+          tile.ImagePos = new System.Drawing.Point(Math.Max((x - firstTileX - 1) * OSM_DOWNLOAD_TILESIZE + firstColumnWidth, 0), Math.Max((y - firstTileY - 1) * OSM_DOWNLOAD_TILESIZE + firstRowHeight, 0));
+          downloadTiles.Enqueue(tile);
         }
       }
       return downloadTiles;
@@ -177,25 +176,25 @@ namespace GeodeWPF.OSM
         DownloadTile downloadTile;
         while (downloadQueue.TryDequeue(out downloadTile))
         {
-          OSMMapService.OSMDownloadTile tile = (OSMMapService.OSMDownloadTile) downloadTile;
+          OSMDownloadTile tile = (OSMDownloadTile) downloadTile;
           cancelToken.ThrowIfCancellationRequested();
-          GLog.LogInfo("Downloading map tile: {0}", (object) tile);
-          TileProgressAdapter progress1 = new TileProgressAdapter((object) tile, TileProgressOperation.DOWNLOAD, progress);
+          GLog.LogInfo("Downloading map tile: {0}", tile);
+          TileProgressAdapter tileProgress = new TileProgressAdapter(tile, TileProgressOperation.DOWNLOAD, progress);
           DateTime cacheExp;
           // A bitmap from the tile getter is used first, and the server is asked only when it
           // returns null.
-          tile.Bitmap = (tileGetter != null ? tileGetter.GetBitmap(tile.X, tile.Y, tile.Zoom, out cacheExp) : (System.Windows.Media.Imaging.BitmapSource) null) ?? OSMUtils.GetTileImage(tile.RSI, tile.ServerID, tile.Zoom, tile.X, tile.ServerY, (IProgress<Tuple<double, long>>) progress1, cancelToken, cachePolicy: ((RequestCachePolicy) null));
+          tile.Bitmap = (tileGetter != null ? tileGetter.GetBitmap(tile.X, tile.Y, tile.Zoom, out cacheExp) : null) ?? OSMUtils.GetTileImage(tile.RSI, tile.ServerID, tile.Zoom, tile.X, tile.ServerY, tileProgress, cancelToken);
           // The crop rectangles assume 256 px tiles, so any other size is rejected.
-          if (tile.Bitmap.PixelWidth != 256 /*0x0100*/ || tile.Bitmap.PixelHeight != 256 /*0x0100*/)
+          if (tile.Bitmap.PixelWidth != OSM_DOWNLOAD_TILESIZE || tile.Bitmap.PixelHeight != OSM_DOWNLOAD_TILESIZE)
             throw new ApplicationException("Invalid image returned by cache or server: Image size is incorrect.");
-          patchQueue.Add((DownloadTile) tile, cancelToken);
+          patchQueue.Add(tile, cancelToken);
         }
       }
-      catch (OperationCanceledException ex)
+      catch (OperationCanceledException)
       {
         throw;
       }
-      catch (Exception ex)
+      catch (Exception)
       {
         // Any failure other than a cancel stops the other download workers through the shared
         // source.
@@ -224,8 +223,8 @@ namespace GeodeWPF.OSM
       {
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder("OSMDownloadTile {");
         stringBuilder.Append(this.RSI.URI ?? "").Append(", ");
-        stringBuilder.Append(string.Format("CropRect: {0}, ImagePos: {1}", (object) this.CropRect, (object) this.ImagePos));
-        stringBuilder.Append(string.Format(", ServerId: {0}, Zoom: {1}, TileX: {2}, TileY: {3}", (object) this.ServerID, (object) this.Zoom, (object) this.X, (object) this.Y));
+        stringBuilder.Append(string.Format("CropRect: {0}, ImagePos: {1}", this.CropRect, this.ImagePos));
+        stringBuilder.Append(string.Format(", ServerId: {0}, Zoom: {1}, TileX: {2}, TileY: {3}", this.ServerID, this.Zoom, this.X, this.Y));
         stringBuilder.Append("}");
         return stringBuilder.ToString();
       }
@@ -239,7 +238,7 @@ namespace GeodeWPF.OSM
       private List<string> serverIds;
       private int cur;
 
-      public ServerIDCycle(ICollection<string> sids) => this.serverIds = new List<string>((IEnumerable<string>) sids);
+      public ServerIDCycle(ICollection<string> sids) => this.serverIds = new List<string>(sids);
 
       public string Next()
       {

@@ -25,10 +25,10 @@ namespace GeodeWPF.OSM
 
     public static ICollection<string> GetServerIdsFromUri(string uri)
     {
-      Match match = OSMUtils.s_ServerIDPattern.Match(uri);
+      Match match = s_ServerIDPattern.Match(uri);
       // Without a server ID list, a single empty ID is returned so callers still loop once.
       if (!match.Success)
-        return (ICollection<string>) new List<string>(1)
+        return new List<string>(1)
         {
           string.Empty
         };
@@ -42,48 +42,48 @@ namespace GeodeWPF.OSM
         if (str.Length == 0)
           continue;
         // The search starts at index 1 so that a leading minus sign is not read as a range.
-        int num = str.IndexOf('-', 1);
-        if (num > 0)
+        int dash = str.IndexOf('-', 1);
+        if (dash > 0)
         {
-          string s1 = str.Substring(0, num).TrimEnd();
-          string s2 = str.Substring(num + 1).TrimStart();
-          int result1;
-          if (int.TryParse(s1, out result1))
+          string rangeStart = str.Substring(0, dash).TrimEnd();
+          string rangeEnd = str.Substring(dash + 1).TrimStart();
+          int first;
+          if (int.TryParse(rangeStart, out first))
           {
-            int result2;
-            if (!int.TryParse(s2, out result2))
+            int last;
+            if (!int.TryParse(rangeEnd, out last))
               throw new ApplicationException("Invalid server ID specification in URI. Numeric range end is not numeric.");
             // Reversed ranges are swapped, so 3-1 gives 1, 2, 3.
-            if (result2 < result1)
+            if (last < first)
             {
-              int num1 = result1;
-              result1 = result2;
-              result2 = num1;
+              int swap = first;
+              first = last;
+              last = swap;
             }
-            for (int index = result1; index <= result2; ++index)
+            for (int index = first; index <= last; ++index)
               stringList.Add(index.ToString());
           }
           else
           {
             // A range that is not numeric must be one character to one character, such as a-c.
-            if (s1.Length != 1 || s2.Length != 1)
+            if (rangeStart.Length != 1 || rangeEnd.Length != 1)
               throw new ApplicationException("Invalid server ID specification in URI. Character range start or end is not a single character.");
-            char ch1 = s1[0];
-            char ch2 = s2[0];
-            if ((int) ch2 < (int) ch1)
+            char firstChar = rangeStart[0];
+            char lastChar = rangeEnd[0];
+            if (lastChar < firstChar)
             {
-              char ch3 = ch1;
-              ch1 = ch2;
-              ch2 = ch3;
+              char swap = firstChar;
+              firstChar = lastChar;
+              lastChar = swap;
             }
-            for (char ch4 = ch1; (int) ch4 <= (int) ch2; ++ch4)
-              stringList.Add(ch4.ToString());
+            for (char ch = firstChar; ch <= lastChar; ++ch)
+              stringList.Add(ch.ToString());
           }
         }
         else
-          stringList.Add(OSMUtils.UnhexifyString(str));
+          stringList.Add(UnhexifyString(str));
       }
-      return (ICollection<string>) stringList;
+      return stringList;
     }
 
     private static string UnhexifyString(string id)
@@ -107,17 +107,17 @@ namespace GeodeWPF.OSM
     public static string UnhexifyUri(string uri)
     {
       string str = string.Empty;
-      Match match = OSMUtils.s_ServerIDPattern.Match(uri);
+      Match match = s_ServerIDPattern.Match(uri);
       if (match.Success)
       {
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-        stringBuilder.Append(OSMUtils.UnhexifyString(uri.Substring(0, match.Index)));
+        stringBuilder.Append(UnhexifyString(uri.Substring(0, match.Index)));
         stringBuilder.Append(match.Value);
-        stringBuilder.Append(OSMUtils.UnhexifyString(uri.Substring(match.Index + match.Length)));
+        stringBuilder.Append(UnhexifyString(uri.Substring(match.Index + match.Length)));
         str = stringBuilder.ToString();
       }
       else
-        str = OSMUtils.UnhexifyString(uri);
+        str = UnhexifyString(uri);
       return str;
     }
 
@@ -132,8 +132,8 @@ namespace GeodeWPF.OSM
         lon -= 360.0;
       while (lon < -180.0)
         lon += 360.0;
-      point.X = (lon + 180.0) / 360.0 * (double) (1 << zoom);
-      point.Y = (1.0 - Math.Log(Math.Tan(LatLonUtils.ToRadians(lat)) + 1.0 / Math.Cos(LatLonUtils.ToRadians(lat))) / System.Math.PI) / 2.0 * (double) (1 << zoom);
+      point.X = (lon + 180.0) / 360.0 * (1 << zoom);
+      point.Y = (1.0 - Math.Log(Math.Tan(LatLonUtils.ToRadians(lat)) + 1.0 / Math.Cos(LatLonUtils.ToRadians(lat))) / Math.PI) / 2.0 * (1 << zoom);
       return point;
     }
 
@@ -148,8 +148,8 @@ namespace GeodeWPF.OSM
       RequestCachePolicy cachePolicy = null)
     {
       if (progress == null)
-        progress = (IProgress<Tuple<double, long>>) new NullProgress<Tuple<double, long>>();
-      Uri tileUri = OSMUtils.GetTileUri(rsi.URI, s, z, x, y);
+        progress = new NullProgress<Tuple<double, long>>();
+      Uri tileUri = GetTileUri(rsi.URI, s, z, x, y);
       cancelToken.ThrowIfCancellationRequested();
       WebRequest request = GeodeUtils.CreateWebRequest(tileUri, rsi);
       if (cachePolicy != null)
@@ -164,10 +164,8 @@ namespace GeodeWPF.OSM
     /// </summary>
     public static Uri GetTileUri(string server, string sid, int z, int x, int y)
     {
-      string input = server.ToString();
-      string replacement = sid;
-      string str = OSMUtils.s_ServerIDPattern.Replace(input, replacement);
-      string input1 = OSMUtils.s_SimpleVarPattern.Replace(str, (MatchEvaluator) (m =>
+      string str = s_ServerIDPattern.Replace(server, sid);
+      string replaced = s_SimpleVarPattern.Replace(str, m =>
       {
         if (m.Groups.Count != 2)
           return m.Value;
@@ -191,14 +189,14 @@ namespace GeodeWPF.OSM
           case "qkey":
           case "quadkey":
           case "q":
-            return OSMUtils.CalculateQuadKey(x, y, z);
+            return CalculateQuadKey(x, y, z);
           default:
             return m.Value;
         }
-      }));
+      });
       // A change in the string shows that at least one variable was replaced.
-      if (input1 != str)
-        return new Uri(input1);
+      if (replaced != str)
+        return new Uri(replaced);
       System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(str);
       stringBuilder.Append("/").Append(z.ToString());
       stringBuilder.Append("/").Append(x.ToString());

@@ -249,9 +249,9 @@ namespace GeodeWPF.WMS
 		{
 			if (Double.IsNaN(MaxScaleDenominator) && Double.IsNaN(MaxScaleHint))
 			{
-				return 1;
+				return DEFAULT_MIN_ZOOM_LEVEL;
 			}
-			double retval = 1; // Least-zoom-out
+			double retval = DEFAULT_MIN_ZOOM_LEVEL; // Least-zoom-out
 			if (!Double.IsNaN(MaxScaleHint))
 			{
 				// GeoBounds is null when no bounds were reported, so this call needs bounds to be
@@ -262,7 +262,7 @@ namespace GeodeWPF.WMS
 			{
 				retval = GetMapZoomForScaleDenom(MaxScaleDenominator);
 			}
-			return Math.Min(retval, 19);
+			return Math.Min(retval, DEFAULT_MAX_ZOOM_LEVEL);
 		}
 
 		/// <summary>
@@ -273,9 +273,9 @@ namespace GeodeWPF.WMS
 		{
 			if (Double.IsNaN(MinScaleDenominator) && Double.IsNaN(MinScaleHint))
 			{
-				return 19;
+				return DEFAULT_MAX_ZOOM_LEVEL;
 			}
-			double retval = 19; // most-zoomed-in
+			double retval = DEFAULT_MAX_ZOOM_LEVEL; // most-zoomed-in
 			if (!Double.IsNaN(MinScaleHint) && MinScaleHint > 0)
 			{
 				retval = GetMapZoomForScaleHint(GeoBounds, MinScaleHint);
@@ -284,7 +284,7 @@ namespace GeodeWPF.WMS
 			{
 				retval = GetMapZoomForScaleDenom(MinScaleDenominator);
 			}
-			return Math.Max(retval, 1);  // should be at least 1...
+			return Math.Max(retval, DEFAULT_MIN_ZOOM_LEVEL);  // should be at least 1...
 		}
 
 
