@@ -18,9 +18,9 @@ namespace GeodeWPF.Google
 
 		public override MapPreviewController GetPreviewController(MapInfo map, IMapPreviewer previewer)
 		{
-			if (map.Map is MapTilesMapServer map2)
+			if (map.Map is MapTilesMapServer server)
 			{
-				return new MapTilesPreviewController(map2, previewer);
+				return new MapTilesPreviewController(server, previewer);
 			}
 
 			// Only MapTilesMapServer maps can be previewed by this service.
