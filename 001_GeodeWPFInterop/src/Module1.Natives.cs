@@ -141,11 +141,11 @@ internal partial class Module1
 
     internal static bool mc;
 
-    internal unsafe static delegate*<void>* mo;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
 
-    internal unsafe static delegate*<void>* ms;
+    internal unsafe static delegate*<void>* __onexitend_m;
 
-    internal static ulong mp;
+    internal static ulong __exit_list_size;
 
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 

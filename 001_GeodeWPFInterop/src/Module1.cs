@@ -1016,7 +1016,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static q* AssignString(q* target, q* _Right)
     {
-        if ((nint)target == (nint)_Right)
+        if (target == _Right)
         {
             return target;
         }
@@ -1410,14 +1410,13 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (AcquireLock() == flag)
+        if (AcquireLock())
         {
             IntPtr buffer = Marshal.AllocHGlobal(256);
-            mo = (delegate*<void>*)EncodePointer(buffer.ToPointer());
-            ms = mo;
-            mp = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(buffer.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32uL;
             result = 1;
         }
         return result;
@@ -1431,8 +1430,7 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (AcquireLock() == flag)
+        if (AcquireLock())
         {
             IntPtr buffer = Marshal.AllocHGlobal(256);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(buffer.ToPointer());

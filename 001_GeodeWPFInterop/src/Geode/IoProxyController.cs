@@ -11,6 +11,6 @@ namespace Geode
     [System.Runtime.CompilerServices.NativeCppClass]
     internal struct IoProxyController
     {
-        long aac;
+        long alignment;
     }
 }

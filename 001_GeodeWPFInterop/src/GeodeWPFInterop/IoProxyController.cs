@@ -10,6 +10,6 @@ namespace GeodeWPFInterop {
     [System.Runtime.CompilerServices.UnsafeValueType]
     [System.Runtime.CompilerServices.NativeCppClass]
     struct IoProxyController {
-        Int64 yv;
+        Int64 alignment;
     }
 }

@@ -8,6 +8,6 @@ namespace c
     internal struct IoProxyController
     {
         // Fields
-        private long un;
+        private long alignment;
     }
 }

@@ -15,6 +15,6 @@ namespace character
     [UnsafeValueType]
     internal struct IoProxyController
     {
-        private Int64 aad;
+        private Int64 alignment;
     }
 }

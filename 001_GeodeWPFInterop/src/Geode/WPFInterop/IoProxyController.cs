@@ -12,5 +12,5 @@ namespace Geode.WPFInterop;
 [StructLayout(LayoutKind.Sequential, Size = 448)]
 internal struct IoProxyController
 {
-	private long xv;
+	private long alignment;
 }

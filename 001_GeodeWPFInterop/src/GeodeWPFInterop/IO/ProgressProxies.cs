@@ -12,7 +12,6 @@ namespace GeodeWPFInterop.IO
     {
         public virtual void Report(Tuple<double,string> v)
         {
-            return;
         }
     }
 
