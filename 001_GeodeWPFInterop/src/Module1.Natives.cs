@@ -87,7 +87,7 @@ internal partial class Module1
     [DllImport("*", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void tn(b.LanguageSupport* p0);
+    internal unsafe static extern void tn(CrtImplementationDetails.LanguageSupport* p0);
 
     [DllImport("*", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]

@@ -23,10 +23,10 @@ internal partial class Module1
     internal static int unloadStarted;
 
     [FixedAddressValueType]
-    internal static b.Progress initializationProgress;
+    internal static CrtImplementationDetails.Progress initializationProgress;
 
     [FixedAddressValueType]
-    internal static b.Progress domainProgress;
+    internal static CrtImplementationDetails.Progress domainProgress;
 
     [FixedAddressValueType]
     internal static int moduleInitialized;
@@ -35,10 +35,10 @@ internal partial class Module1
     internal static bool startupFlag;
 
     [FixedAddressValueType]
-    internal static b.Progress processProgress;
+    internal static CrtImplementationDetails.Progress processProgress;
 
     [FixedAddressValueType]
-    internal static b.Progress nativeProgress;
+    internal static CrtImplementationDetails.Progress nativeProgress;
 
     [FixedAddressValueType]
     internal unsafe static delegate*<void>* __onexitend_app_domain;
@@ -1132,26 +1132,26 @@ internal partial class Module1
 
     internal static void ResetProcessProgress()
     {
-        processProgress = (b.Progress)0;
+        processProgress = (CrtImplementationDetails.Progress)0;
     }
 
     internal static void ResetInitializationProgress()
     {
-        initializationProgress = (b.Progress)0;
+        initializationProgress = (CrtImplementationDetails.Progress)0;
     }
 
     internal static void ResetNativeProgress()
     {
-        nativeProgress = (b.Progress)0;
+        nativeProgress = (CrtImplementationDetails.Progress)0;
     }
 
     internal static void ResetDomainProgress()
     {
-        domainProgress = (b.Progress)0;
+        domainProgress = (CrtImplementationDetails.Progress)0;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* languageSupport)
+    internal unsafe static void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
         // Sets the failure message before sz runs, so an exception from sz reports the
         // default-domain stage.
@@ -1161,7 +1161,7 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void InitializeUninitializer(b.LanguageSupport* languageSupport)
+    internal unsafe static void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
         // Sets the failure message before registering DomainUnload, so an exception here reports
         // the registration stage.
@@ -1219,7 +1219,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void Cleanup(b.LanguageSupport* languageSupport, Exception innerException)
+    internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* languageSupport, Exception innerException)
     {
         try
         {
@@ -1242,14 +1242,14 @@ internal partial class Module1
     }
 
     [SecurityCritical]
-    internal unsafe static b.LanguageSupport* ConstructLanguageSupport(b.LanguageSupport* languageSupport)
+    internal unsafe static CrtImplementationDetails.LanguageSupport* ConstructLanguageSupport(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
         AllocateStringHandle((br*)languageSupport);
         return languageSupport;
     }
 
     [SecurityCritical]
-    internal unsafe static void DestroyLanguageSupport(b.LanguageSupport* languageSupport)
+    internal unsafe static void DestroyLanguageSupport(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
         FreeStringHandle((br*)languageSupport);
     }
@@ -1260,7 +1260,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void InitializeLanguageSupport(b.LanguageSupport* languageSupport)
+    internal unsafe static void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* languageSupport)
     {
         bool flag = false;
         RuntimeHelpers.PrepareConstrainedRegions();
@@ -1443,7 +1443,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetModuleHandle()
     {
-        return typeof(b.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     /// <summary>

@@ -481,7 +481,7 @@ namespace shr
     }
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     [NativeCppClass]
