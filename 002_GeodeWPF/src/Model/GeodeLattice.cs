@@ -63,16 +63,16 @@ namespace GeodeWPF.Model
     }
 
     /// <summary>Defines how the ordinates are filled (X, Y, Z,....) </summary>
-    public GeodeLattice.ScanOrder Order;
+    public ScanOrder Order;
 
     /// <summary>Where scanning begins - (0,0,0), (0,1,0), etc </summary>
-    public GeodeLattice.ScanOrigin Origin = GeodeLattice.ScanOrigin.ORG_010;
+    public ScanOrigin Origin = ScanOrigin.ORG_010;
 
     /// <summary>UNIFORM or FROM_FILE (FROM_FILE needs data file to be specified) </summary>
-    public GeodeLattice.LatticeType LatType;
+    public LatticeType LatType;
 
     /// <summary>PT_DOUBLE, PT_FLOAT, PT_INT8, PT_UINT8, etc </summary>
-    public GeodeLattice.DataType DatType = GeodeLattice.DataType.PT_DOUBLE;
+    public DataType DatType = DataType.PT_DOUBLE;
 
     /// <summary>
     /// Origin of the lattice in physical space (Position of the ordinate defined by origin)

@@ -41,14 +41,14 @@ namespace GeodeWPF.Model
       if (contact == null)
         return;
       ServerProperty serverProperty = new ServerProperty("Contact", string.Empty);
-      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Name", contact.PersonName);
-      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Position", contact.Position);
-      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Organization", contact.Organization);
+      serverProperty.Children.AddOptionalProperty("Name", contact.PersonName);
+      serverProperty.Children.AddOptionalProperty("Position", contact.Position);
+      serverProperty.Children.AddOptionalProperty("Organization", contact.Organization);
       // Address parts are joined with line breaks; if every part is empty the result is only line
       // breaks, which is still treated as blank and skipped.
-      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Address", string.Join("\n", contact.AddressType, contact.Address, contact.City, contact.StateOrProvince, contact.PostalCode, contact.Country));
-      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Voice", contact.Voice);
-      ServerPropertyCollectionExtensions.AddOptionalProperty(serverProperty.Children, "Email", contact.Email);
+      serverProperty.Children.AddOptionalProperty("Address", string.Join("\n", contact.AddressType, contact.Address, contact.City, contact.StateOrProvince, contact.PostalCode, contact.Country));
+      serverProperty.Children.AddOptionalProperty("Voice", contact.Voice);
+      serverProperty.Children.AddOptionalProperty("Email", contact.Email);
       // A contact with no non-blank fields adds nothing.
       if (serverProperty.Children.Count <= 0)
         return;
@@ -61,13 +61,13 @@ namespace GeodeWPF.Model
       LatLonBounds bounds)
     {
       // A null bounds object adds nothing.
-      if (bounds == (LatLonBounds) null)
+      if (bounds == null)
         return;
       ServerProperty serverProperty = new ServerProperty(key, string.Empty);
-      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "South", bounds.South.ToString());
-      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "West", bounds.West.ToString());
-      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "North", bounds.North.ToString());
-      ServerPropertyCollectionExtensions.AddProperty(serverProperty.Children, "East", bounds.East.ToString());
+      serverProperty.Children.AddProperty("South", bounds.South.ToString());
+      serverProperty.Children.AddProperty("West", bounds.West.ToString());
+      serverProperty.Children.AddProperty("North", bounds.North.ToString());
+      serverProperty.Children.AddProperty("East", bounds.East.ToString());
       plist.Add(serverProperty);
     }
   }
