@@ -88,7 +88,7 @@ namespace GeodeWPF.OSM
 
     private static string UnhexifyString(string id)
     {
-      System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(id.Length);
+      StringBuilder stringBuilder = new StringBuilder(id.Length);
       int index = 0;
       while (index < id.Length)
       {
@@ -110,7 +110,7 @@ namespace GeodeWPF.OSM
       Match match = s_ServerIDPattern.Match(uri);
       if (match.Success)
       {
-        System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+        StringBuilder stringBuilder = new StringBuilder();
         stringBuilder.Append(UnhexifyString(uri.Substring(0, match.Index)));
         stringBuilder.Append(match.Value);
         stringBuilder.Append(UnhexifyString(uri.Substring(match.Index + match.Length)));
@@ -197,7 +197,7 @@ namespace GeodeWPF.OSM
       // A change in the string shows that at least one variable was replaced.
       if (replaced != str)
         return new Uri(replaced);
-      System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(str);
+      StringBuilder stringBuilder = new StringBuilder(str);
       stringBuilder.Append("/").Append(z.ToString());
       stringBuilder.Append("/").Append(x.ToString());
       stringBuilder.Append("/").Append(y.ToString()).Append(".png");
@@ -210,14 +210,14 @@ namespace GeodeWPF.OSM
     /// </summary>
     private static string CalculateQuadKey(int x, int y, int z)
     {
-      System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-      for (int index = z; index > 0; --index)
+      StringBuilder stringBuilder = new StringBuilder();
+      for (int level = z; level > 0; --level)
       {
         char ch = '0';
-        int num = 1 << index - 1;
-        if ((x & num) != 0)
+        int mask = 1 << level - 1;
+        if ((x & mask) != 0)
           ++ch;
-        if ((y & num) != 0)
+        if ((y & mask) != 0)
         {
           ++ch;
           ++ch;

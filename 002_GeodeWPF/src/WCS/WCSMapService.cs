@@ -260,7 +260,7 @@ namespace GeodeWPF.WCS
                 string subtype = string.Join("/", hier);
                 sp.Children.AddProperty("Subtype", subtype);
             }
-            if (coverage.GeoBounds != (LatLonBounds)null) {
+            if (coverage.GeoBounds != null) {
                 sp.Children.AddLatLonBoundsProperty("Bounding Box", coverage.GeoBounds);
             }
             sp.Children.AddListProperty("Supported CRS", coverage.DataSRS);
