@@ -291,7 +291,7 @@ namespace GeodeWPF
 
         public int MinimumZoomLevel
         {
-            get => pmc.GetParameterValue<int>("min_zoom", 1);
+            get => pmc.GetParameterValue<int>("min_zoom", MapContainer.DEFAULT_MIN_ZOOM_LEVEL);
             set
             {
                 // Clamped to 1..MaximumZoomLevel; for example 0 becomes 1, and 25 with a maximum
@@ -304,7 +304,7 @@ namespace GeodeWPF
 
         public int MaximumZoomLevel
         {
-            get => pmc.GetParameterValue<int>("max_zoom", 19);
+            get => pmc.GetParameterValue<int>("max_zoom", MapContainer.DEFAULT_MAX_ZOOM_LEVEL);
             set
             {
                 // Clamped to MinimumZoomLevel..32; for example with a minimum of 3, a value of 1

@@ -95,8 +95,8 @@ namespace GeodeWPF.Google
 				MaxParallelDownloads = MapTilesMapServer.MAX_PARALLEL_DOWNLOADS,
 				SourceName = map.PathName,
 				TileSource = gTileSource,
-				MaxZoomLevel = 22,
-				MinZoomLevel = 0
+				MaxZoomLevel = MapTilesMapServer.MAX_ZOOM_LEVEL,
+				MinZoomLevel = MapTilesMapServer.MIN_ZOOM_LEVEL
 			};
 
 			Previewer.AddTileLayer(layer);

@@ -16,8 +16,8 @@ namespace GeodeWPF.OSM {
         /// These starting values match the defaults in SetMinZoomLevel and SetMaxZoomLevel, so a
         /// missing parameter is not reported as a change.
         /// </summary>
-        private int minZoomLevel = 1;
-        private int maxZoomLevel = 19;
+        private int minZoomLevel = DEFAULT_MIN_ZOOM_LEVEL;
+        private int maxZoomLevel = DEFAULT_MAX_ZOOM_LEVEL;
 
         private int maxParallelConnections;
         private bool yAxisBottomUp;
@@ -44,7 +44,7 @@ namespace GeodeWPF.OSM {
 
         private static int GetPMCMaxParallelConnectionsValue(PersistentMapContainer pmc) {
             // A missing parameter gives 4 connections.
-            return (int)pmc.GetParameterValue<int>("max_parallel_conn", 4);
+            return pmc.GetParameterValue<int>("max_parallel_conn", 4);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace GeodeWPF.OSM {
         }
 
         private static bool GetPMCYAxisBottomUpValue(PersistentMapContainer pmc) {
-            return (bool)pmc.GetParameterValue<bool>("y_axis_bottom_up", false);
+            return pmc.GetParameterValue<bool>("y_axis_bottom_up", false);
         }
 
         public override double MinRecommendedZoomLevel {
@@ -164,14 +164,14 @@ namespace GeodeWPF.OSM {
         /// previous value.
         /// </summary>
         private bool SetMinZoomLevel(PersistentMapContainer pmc) {
-            int newMinLevel = (int)pmc.GetParameterValue<int>("min_zoom", 1);
+            int newMinLevel = pmc.GetParameterValue<int>("min_zoom", DEFAULT_MIN_ZOOM_LEVEL);
             bool changed = newMinLevel != minZoomLevel;
             minZoomLevel = newMinLevel;
             return changed;
         }
 
         private bool SetMaxZoomLevel(PersistentMapContainer pmc) {
-            int newMaxLevel = (int)pmc.GetParameterValue<int>("max_zoom", 19);
+            int newMaxLevel = pmc.GetParameterValue<int>("max_zoom", DEFAULT_MAX_ZOOM_LEVEL);
             bool changed = newMaxLevel != maxZoomLevel;
             maxZoomLevel = newMaxLevel;
             return changed;
