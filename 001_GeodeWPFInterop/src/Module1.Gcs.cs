@@ -5,7 +5,7 @@ internal partial class Module1
 {
     /// <summary>
     /// The coordinate systems CoordConverter knows, keyed by the names NormalizeCrs gives. Set
-    /// once by nq; null until InitializeGCSAsync has run it.
+    /// once by InitializeCoordinateSystems; null until InitializeGCSAsync has run it.
     /// </summary>
     internal static Dictionary<string, CoordinateSystem> coordinateSystems;
 
@@ -13,7 +13,7 @@ internal partial class Module1
     /// Sets up the coordinate-system table: geographic WGS 84, Web Mercator under its aliases,
     /// and the WGS 84 UTM zones north (EPSG:326xx) and south (EPSG:327xx).
     /// </summary>
-    internal static void nq()
+    internal static void InitializeCoordinateSystems()
     {
         var systems = new Dictionary<string, CoordinateSystem>
         {

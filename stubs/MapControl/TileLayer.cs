@@ -104,11 +104,11 @@ namespace MapControl
                 return;
             }
             int zoom = Math.Max(MinZoomLevel, Math.Min(MaxZoomLevel, (int)Math.Round(map.ZoomLevel)));
+            Point topLeft = map.LocationToWorld(map.ViewportPointToLocation(new Point()));
+            Point bottomRight = map.LocationToWorld(map.ViewportPointToLocation(new Point(map.ActualWidth, map.ActualHeight)));
             for (int z = DownloadAllScales ? MinZoomLevel : zoom; z <= zoom; z++)
             {
                 double scale = Math.Pow(2, z - map.ZoomLevel) / MapBase.TileSize;
-                Point topLeft = map.LocationToWorld(map.ViewportPointToLocation(new Point()));
-                Point bottomRight = map.LocationToWorld(map.ViewportPointToLocation(new Point(map.ActualWidth, map.ActualHeight)));
                 int maxY = (1 << z) - 1;
                 for (int y = Math.Max(0, (int)Math.Floor(topLeft.Y * scale)); y <= Math.Min(maxY, (int)Math.Floor(bottomRight.Y * scale)); y++)
                 {

@@ -85,12 +85,12 @@ namespace GeodeWPFInterop
         }
 
         /// <summary>Releases the loader's state; the data file stays.</summary>
-        private void abi()
+        private void DisposeManaged()
         {
             datafile = null;
         }
 
-        private void abj()
+        private void DisposeUnmanaged()
         {
             datafile = null;
         }

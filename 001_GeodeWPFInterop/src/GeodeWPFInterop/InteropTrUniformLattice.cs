@@ -27,11 +27,11 @@ namespace GeodeWPFInterop
         {
             if (disposing)
             {
-                abi();
+                DisposeManaged();
             }
             else
             {
-                abj();
+                DisposeUnmanaged();
             }
         }//end protected virtual void Dispose( bool disposing )
 

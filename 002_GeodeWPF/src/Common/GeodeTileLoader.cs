@@ -328,8 +328,9 @@ namespace GeodeWPF.Common
             }
             // Tiles queued after the loop ended but before the decrement above started no worker,
             // since this one still counted as running, so this worker takes them.
-            if (!pendingTilesQueue.IsEmpty && Interlocked.Increment(ref taskCount) > 0)
+            if (!pendingTilesQueue.IsEmpty)
             {
+                Interlocked.Increment(ref taskCount);
                 LoadPendingTiles(dispatcher, tileSource, sourceName);
             }
         }

@@ -29,7 +29,7 @@ namespace GeodeWPFInterop.CoordLib
         /// </summary>
         public static Task InitializeGCSAsync()
         {
-            initTask = Task.Factory.StartNew(Module1.nq, CancellationToken.None,
+            initTask = Task.Factory.StartNew(Module1.InitializeCoordinateSystems, CancellationToken.None,
                 TaskCreationOptions.None, TaskScheduler.Default);
             return initTask;
         }
