@@ -449,7 +449,7 @@ namespace GeodeWPF
                     area = map.GeoBounds ?? LatLonBounds.All;
                     break;
             }
-            return map.GeoBounds?.Intersection(area) ?? area;
+            return map.GeoBounds == null ? area : map.GeoBounds.Intersection(area);
         }
 
         private void StartDownload()
